@@ -1,0 +1,200 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+namespace lastfmcore
+{
+      /// <summary>
+      /// Plays a buffered file through madplay.exe in a separate process. It tracks elapsed time so
+      /// playback can resume where an unexpected exit left off.
+      /// </summary>
+      public class CMadPlay
+      {
+          public event EventHandler OnPlaybackEnded;
+          public bool bIsPlaying;
+          
+          
+          
+          private Process m_Process;
+          
+          
+          
+          
+          public string sFilename = "";
+          
+         
+         
+          
+          private DateTime LaunchTime = DateTime.MinValue;
+          private DateTime StopTime = DateTime.MinValue;
+        
+         
+         
+          
+
+          private int m_iExpectedRuntime;
+          private bool bHasBeenStopped;
+          
+          /// <summary>
+          /// The Exited handler is detached before stopping, so collection does not raise
+          /// OnPlaybackEnded.
+          /// </summary>
+          ~CMadPlay()
+          {
+              if (m_Process != null)
+              {
+                  m_Process.Exited -= new EventHandler(m_Process_Exited);
+                  this.Stop();
+              }
+          }
+
+
+          public void Start(int iExpectedRuntime)
+          {
+              // Set only here, not in Continue, so Runtime always measures from the first launch
+              // of this file.
+              LaunchTime = DateTime.Now;
+
+              m_iExpectedRuntime = iExpectedRuntime;
+              LaunchMadPlay(0);
+              
+
+              bIsPlaying = true;
+          }
+        
+          private void LaunchMadPlay(int iStartAtSecond)
+          {
+
+
+              string sPath = GetPath() + "\\madplay.exe";
+              if (File.Exists(sPath))
+              {
+
+                  // Detaches the old process's exit handler, so its late exit cannot end the new
+                  // playback.
+                  ResetProcess();
+                  
+                  // Reset so the exit of this new process counts as an unrequested end.
+                  this.bHasBeenStopped = false;
+                   // The filename is quoted for paths with spaces; -s passes the start offset in
+                   // seconds.
+                   string sArgs = "\"" + sFilename + "\" -Q --noconsole -s" + iStartAtSecond.ToString();
+                  ProcessStartInfo pi = new ProcessStartInfo(sPath, sArgs);
+
+                  if (!CTools.IsPocketPC())
+                  {
+                      pi.UseShellExecute = false;
+                  }
+                  
+                  m_Process = Process.Start(pi);
+                  m_Process.EnableRaisingEvents = true;
+                  m_Process.Exited += new EventHandler(m_Process_Exited);
+              }
+              else
+              {
+                  throw (new Exception("Madplay.exe missing"));
+              }
+          }
+
+          private void ResetProcess()
+          {
+              if (m_Process != null)
+              {
+                  m_Process.Exited -= new EventHandler(m_Process_Exited);
+                  m_Process = null;
+              }
+              
+          }
+
+          /// <summary>
+          /// Resume play if player was accidentially closed.
+          /// </summary>
+          public void Continue()
+          {
+              // Resumes at the elapsed seconds. Expected 240 and exited at 95 relaunches with
+              // -s95; after a later exit at 200 seconds since Start it resumes at 200.
+              if (!this.bEndOfFileReached)
+              {
+                  LaunchMadPlay((int)Runtime.TotalSeconds);
+                  this.bIsPlaying = true;
+              }
+          }
+
+          public bool bEndOfFileReached
+          {
+              get
+              {
+                  // True once measured runtime reaches the expected length, or after an explicit
+                  // Stop.
+                  return ((Runtime.TotalSeconds >= m_iExpectedRuntime) 
+                      || (bHasBeenStopped));
+              }
+          }
+
+          private TimeSpan Runtime
+          {
+              get
+              {
+                  return StopTime.Subtract(LaunchTime);
+              }
+          }
+
+
+
+          private void m_Process_Exited(object sender, EventArgs e)
+          {
+              // StopTime is recorded only for exits this object did not request, which Continue
+              // then resumes from.
+              if (!bHasBeenStopped)  //Event triggered by our own Stop() method?
+              {
+                  StopTime = DateTime.Now;
+                  if (OnPlaybackEnded != null)
+                  {
+                      OnPlaybackEnded(this, null);
+                  }
+                  bIsPlaying = false;
+              }
+          }
+
+          public void Stop()
+          {
+              StopTime = DateTime.Now;
+              this.bIsPlaying = false;
+              this.bHasBeenStopped = true;
+              if (m_Process != null)
+              {
+                  // Detached first so the exit caused here does not raise OnPlaybackEnded.
+                  m_Process.Exited -= new EventHandler(m_Process_Exited);
+                  try
+                  {
+                      m_Process.CloseMainWindow();
+                  }
+                  catch { }
+
+                  // Gives the player 1.5 s to close after the window request. A result other than
+                  // 0 (signalled) forces termination.
+                  uint iExitCode = CWin32.WaitForSingleObject(new IntPtr(m_Process.Id), 1500);
+                  if (iExitCode != 0)
+                  {
+                      int iResult = CWin32.TerminateProcess(new IntPtr(m_Process.Id), IntPtr.Zero);
+                      if (iResult == 0)
+                      {
+                          int iError = Marshal.GetLastWin32Error();
+                          CLogFile.Add(new CLogFileEntry("TerminateProcess() failed with Win32Error: " + iError.ToString(), EEventType.Error));
+                      }
+                  }
+                  ResetProcess();
+              }
+          }
+
+          private string GetPath()
+          {
+              string sDir = Assembly.GetExecutingAssembly().GetName().CodeBase;
+              // madplay.exe is expected in the same folder as this assembly.
+              sDir = System.IO.Path.GetDirectoryName(sDir);
+              return sDir;
+          }
+    }
+}
