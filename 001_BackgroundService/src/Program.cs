@@ -41,10 +41,8 @@ namespace BackgroundService
             catch (Exception ex)
             {
                 MessageBox.Show("A fatal error occured:\r\n\r\n" + ex.Message + "\r\n\r\nSee stacktrace.txt for details. Background Service will be closed.");
-                string sFilename = Assembly.GetExecutingAssembly().GetName().CodeBase;
-                // CodeBase holds the full path of the executable; cutting at the last backslash
-                // leaves its folder, where stacktrace.txt is written.
-                sFilename = sFilename.Substring(0, sFilename.LastIndexOf("\\"));
+                // stacktrace.txt is written into the install folder.
+                string sFilename = CTools.GetAssemblyDir();
                 sFilename += "\\stacktrace.txt";
                 System.IO.StreamWriter File = null;
                 // Existing log files are appended to, so stack traces from earlier crashes are
@@ -97,11 +95,11 @@ namespace BackgroundService
         private static void InitializeIPC()
         {
             IPC.OnReceive += new IPCEvent(IPC_OnReceive);
-            IPC.CreateServerThread(EAppRole.UI, false);
+            IPC.CreateServerThread(EAppRole.arBackgroundProcess, false);
 
             // Asks a UI that may already be running to report itself; until it answers "UI READY",
             // track data is not forwarded to it.
-            IPC.SendData(EAppRole.UI, "UI READY?");
+            IPC.SendData(EAppRole.arBackgroundProcess, "UI READY?");
         }
         private static void InitializeMediaPlayer()
         {
@@ -126,7 +124,7 @@ namespace BackgroundService
                 CAudioscrobblerRequest Request = new CAudioscrobblerRequest();
                 Request.Proxy = CTools.GetProxy();
                 Request.SendNowPlaying(MediaPlayer.CurrentTrack);
-                IPC.SendData(EAppRole.UI, "UPDATE LOG");
+                IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE LOG");
             }
         }
         private static void ActiveSyncStatus_Changed()
@@ -153,10 +151,10 @@ namespace BackgroundService
                 string sMessage = (string)state;
                 if (sMessage != null)
                 {
-                    CLogFile.Add(new CLogFileEntry(sMessage, EEventType.Information));
+                    CLogFile.Add(new CLogFileEntry(sMessage, EEventType.Info));
                 }
-                CLogFile.Add(new CLogFileEntry("Connecting to Last.fm server...", EEventType.Information));
-                IPC.SendData(EAppRole.UI, "UPDATE LOG");
+                CLogFile.Add(new CLogFileEntry("Connecting to Last.fm server...", EEventType.Info));
+                IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE LOG");
 
                 CCache Cache = new CCache();
                 IList<IAudioscrobblerTrack> CachedTracks = Cache.RetrieveCachedTracks();
@@ -206,8 +204,8 @@ namespace BackgroundService
                             nSubmittedCount += currentPacket.Count;
                         }
                     } while (CachedTracks.Count > 0 && bSuccess == true);
-                    CLogFile.Add(new CLogFileEntry("Successfully submitted " + nSubmittedCount.ToString() + " track(s) out of " + iCachedTrackCount.ToString() + " cached track(s).", EEventType.Information, EVerbosity.Important));
-                    IPC.SendData(EAppRole.UI, "UPDATE LOG");
+                    CLogFile.Add(new CLogFileEntry("Successfully submitted " + nSubmittedCount.ToString() + " track(s) out of " + iCachedTrackCount.ToString() + " cached track(s).", EEventType.Info, EVerbosity.Important));
+                    IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE LOG");
                 }
                 // Tags are submitted only when every track packet succeeded or there was nothing
                 // to submit; a failed track submission skips the tag cache and tag history.
@@ -237,8 +235,8 @@ namespace BackgroundService
                     catch
                     { }
                 }
-                IPC.SendData(EAppRole.UI, "UPDATE LOG");
-                IPC.SendData(EAppRole.UI, "UPDATE CACHE");
+                IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE LOG");
+                IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE CACHE");
             }
         }
         private static void Request_OnProgress(Object sender, LogEventArgs e)
@@ -246,7 +244,7 @@ namespace BackgroundService
             CLogFile.Add(new CLogFileEntry(e.sMessage, e.Type, e.Verbosity));
             if (bUserInterfaceReady)
             {
-                IPC.SendData(EAppRole.UI, "UPDATE LOG");
+                IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE LOG");
             }
         }
         private static void ScrobbleThreaded(String sMessage)
@@ -261,13 +259,13 @@ namespace BackgroundService
             {
                 // After sending a track, the flag drops to false and the UI is asked again;
                 // further TRACKDATA messages go out only once the UI answers "UI READY".
-                IPC.SendData(EAppRole.UI, "TRACKDATA NEW " + MediaPlayer.CurrentTrack.sSerialized);
+                IPC.SendData(EAppRole.arBackgroundProcess, "TRACKDATA NEW " + MediaPlayer.CurrentTrack.sSerialized);
                 bUserInterfaceReady = false;
-                IPC.SendData(EAppRole.UI, "UI READY?");
+                IPC.SendData(EAppRole.arBackgroundProcess, "UI READY?");
             }
             // Now-playing is sent on a pool thread only for tracks the media player marks as
             // valid, and only in the modes where ShallScrobbleAtOnce holds.
-            if (ShallScrobbleAtOnce() && MediaPlayer.CurrentTrack.ValidForScrobbling == TrackDataValidity.Valid)
+            if (ShallScrobbleAtOnce() && MediaPlayer.CurrentTrack.ValidForScrobbling == TrackDataValidity.VALID)
             {
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SendNowPlaying));
             }
@@ -276,7 +274,7 @@ namespace BackgroundService
         {
             if (bUserInterfaceReady)
             {
-                IPC.SendData(EAppRole.UI, "TRACKDATA PLAYING " + MediaPlayer.CurrentTrack.sSerialized);
+                IPC.SendData(EAppRole.arBackgroundProcess, "TRACKDATA PLAYING " + MediaPlayer.CurrentTrack.sSerialized);
             }
             if (MediaPlayer.CurrentTrack.bScrobble && !MediaPlayer.CurrentTrack.bHasBeenScrobbled)
             {
@@ -287,7 +285,7 @@ namespace BackgroundService
                 Cache.AddToCache(MediaPlayer.CurrentTrack);
                 if (bUserInterfaceReady)
                 {
-                    IPC.SendData(EAppRole.UI, "UPDATE CACHE");
+                    IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE CACHE");
                 }
                 if (ShallScrobbleAtOnce())
                 {
@@ -318,7 +316,7 @@ namespace BackgroundService
             CLogFile.Add(new CLogFileEntry(sMessage, EEventType.Error));
             if (bUserInterfaceReady)
             {
-                IPC.SendData(EAppRole.UI, "UPDATE LOG");
+                IPC.SendData(EAppRole.arBackgroundProcess, "UPDATE LOG");
             }
         }
         private static void IPC_OnReceive(object sender, string sData)
@@ -348,7 +346,7 @@ namespace BackgroundService
                         ScrobbleThreaded(null);
                         break;
                     default:
-                        CLogFile.Add(new CLogFileEntry("BackgroundProcess received unknown command: " + sData, EEventType.Error, EVerbosity.Additional));
+                        CLogFile.Add(new CLogFileEntry("BackgroundProcess received unknown command: " + sData, EEventType.Error, EVerbosity.Verbose));
                         break;
                 }
             }

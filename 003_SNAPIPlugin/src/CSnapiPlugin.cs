@@ -110,7 +110,7 @@ namespace SNAPIPlugin
         private void TrackProgressTimer_Tick(object sender, EventArgs args)
         {
             if (!CurTrack.bHasBeenScrobbled &&
-                CurTrack.ValidForScrobbling == TrackDataValidity.OK &&
+                CurTrack.ValidForScrobbling == TrackDataValidity.VALID &&
                 !CurTrack.IsEmpty)
             {
                 // Elapsed is counted here rather than read from the player. Interval is 1000 ms,
@@ -193,7 +193,7 @@ namespace SNAPIPlugin
             CurTrack.bHasBeenScrobbled = false;
 
             // Count only for tracks whose data passes the scrobble checks.
-            if (CurrentTrack.ValidForScrobbling == TrackDataValidity.OK)
+            if (CurrentTrack.ValidForScrobbling == TrackDataValidity.VALID)
             {
                 TrackProgressTimer.Enabled = true;
             }

@@ -197,7 +197,7 @@ namespace HTCPlugin
             RegistryKey r = null;
             try
             {
-                r = Registry.LocalMachine.OpenSubKey(@"\Software\HTC");
+                r = Registry.LocalMachine.OpenSubKey(@"Software\HTC");
                 foreach (string s in r.GetSubKeyNames())
                 {
                     if (s.ToLower() == "audiomanager")
@@ -231,7 +231,7 @@ namespace HTCPlugin
         {
             // if track has not been scrobbled yet, and the current track is valid for scrobbling
             // and the track is not empty (i.e. if audiomanager is currently stopped)
-            if ((!CurTrack.bHasBeenScrobbled) && (CurTrack.ValidForScrobbling == TrackDataValidity.Full) && (!CurTrack.IsEmpty))
+            if ((!CurTrack.bHasBeenScrobbled) && (CurTrack.ValidForScrobbling == TrackDataValidity.VALID) && (!CurTrack.IsEmpty))
             {
                 // then increment the elapsed time by a second
                 CurTrack.iElapsed += TrackProgressTimer.Interval / 1000;
@@ -322,7 +322,7 @@ namespace HTCPlugin
 
                 // The timer is enabled only for a track that is fully valid for scrobbling, and it
                 // is re-evaluated on each title change.
-                TrackProgressTimer.Enabled = (CurrentTrack.ValidForScrobbling == TrackDataValidity.Full);
+                TrackProgressTimer.Enabled = (CurrentTrack.ValidForScrobbling == TrackDataValidity.VALID);
                 bTrackPositionChanged = true;
                 // The position and the duration are read from the same registry key. The mode flag
                 // is set when the position plus 2000 exceeds the duration times 1000. Example:

@@ -23,10 +23,7 @@ namespace lastfmcore {
 
         private string sFilename = "";
         public CCache() {
-            // Keeps everything up to the last backslash of CodeBase, which is the assembly's
-            // folder.
-            sFilename = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            sFilename = sFilename.Substring(0, sFilename.LastIndexOf("\\"));
+            sFilename = CTools.GetAssemblyDir();
             sFilename += @"\cache.xml";
         }
 

@@ -191,10 +191,8 @@ namespace lastfmcore
 
           private string GetPath()
           {
-              string sDir = Assembly.GetExecutingAssembly().GetName().CodeBase;
               // madplay.exe is expected in the same folder as this assembly.
-              sDir = System.IO.Path.GetDirectoryName(sDir);
-              return sDir;
+              return CTools.GetAssemblyDir();
           }
     }
 }

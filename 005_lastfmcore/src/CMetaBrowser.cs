@@ -688,7 +688,7 @@ namespace lastfmcore
                     }
                 case EPageType.ptShoutbox:
                     {
-                        IList<ESCore.WebServices_Shout> lShouts = WebServices.GetShouts(sParam1);
+                        IList<WebServices_Shout> lShouts = WebServices.GetShouts(sParam1);
                         XmlTextWriter xwWriter;
                         xwWriter = new XmlTextWriter(sXmlFile, null);
                         xwWriter.Formatting = Formatting.Indented;
@@ -698,7 +698,7 @@ namespace lastfmcore
                         xwWriter.WriteAttributeString("timestamp", DateTime.Now.Ticks.ToString());
                         xwWriter.WriteAttributeString("shoutbox-of", sParam1);
 
-                        foreach (ESCore.WebServices_Shout shout in lShouts)
+                        foreach (WebServices_Shout shout in lShouts)
                         {
                             string sPath = "generic.png";
 

@@ -299,7 +299,7 @@ namespace lastfmcore
 
             try
             {
-                rkPocketScrobbler = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"\Software\PocketScrobbler");
+                rkPocketScrobbler = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\PocketScrobbler");
 
                 if (! bUpdateElapsedOnly)
                 {

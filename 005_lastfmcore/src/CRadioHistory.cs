@@ -58,8 +58,7 @@ namespace lastfmcore {
         private string sFilename = "";
 
         public CRadioHistory() {
-            sFilename = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
-            sFilename = System.IO.Path.GetDirectoryName(sFilename);
+            sFilename = CTools.GetAssemblyDir();
             sFilename += @"\History.xml";
         }
 

@@ -220,10 +220,8 @@ namespace lastfmcore
 
         private string GetTempPath()
         {
-            string sDir = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            // CodeBase holds the assembly's full path; cutting at the last backslash leaves its
-            // folder, and buffers go into a "temp" subfolder there.
-            sDir = sDir.Substring(0, sDir.LastIndexOf("\\"));
+            // Buffers go into a "temp" subfolder of the install folder.
+            string sDir = CTools.GetAssemblyDir();
             if (!Directory.Exists(sDir + "\\temp"))
             {
                 Directory.CreateDirectory(sDir + "\\temp");

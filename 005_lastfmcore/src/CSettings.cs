@@ -13,13 +13,11 @@ namespace lastfmcore
 		private const string SETTINGS_MUTEX_NAME = "PocketScrobblerSettings";
 
         /// <summary>
-        /// The file sits beside the executing assembly and is found by cutting its code base at the
-        /// last backslash.
+        /// The file sits beside the executing assembly, in the install folder.
         /// </summary>
         public CSettings()
         {
-			this.sFilename = Assembly.GetExecutingAssembly().GetName().CodeBase;
-			this.sFilename = this.sFilename.Substring(0, this.sFilename.LastIndexOf(@"\"));
+			this.sFilename = CTools.GetAssemblyDir();
 			this.sFilename += @"\settings.xml";
         }
 

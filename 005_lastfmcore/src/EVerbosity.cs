@@ -5,6 +5,7 @@ namespace lastfmcore
 	/// </summary>
 	public enum EVerbosity
 	{
+		Important=0,
 		Default=1,
 		Verbose=2,
 		Debugging=3

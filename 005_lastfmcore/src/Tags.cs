@@ -21,8 +21,7 @@ namespace lastfmcore
         public CTagHistory()
         {
             // The history file is kept beside the executing assembly as TagHistory.xml.
-            sFilename = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            sFilename = Path.GetDirectoryName(sFilename);
+            sFilename = CTools.GetAssemblyDir();
             sFilename += "\\TagHistory.xml";
         }
 

@@ -6,10 +6,6 @@ using System.Windows.Forms;
 
 namespace lastfmcore
 {
-  public delegate void MediaPlayerNewTrack(object sender, EventArgs e);
-  public delegate void MediaPlayerProgress(object sender, EventArgs e);
-  public delegate void MediaPlayerError(object sender, String sMessage);
-
   public class CMediaPlayer : IMediaPlayerPluginHost, IDisposable
   {
     public IList<string> AvailablePlugins = new List<string>();

@@ -185,7 +185,7 @@ namespace lastfmcore
 
         private void Log(string sMessage, bool bVerbose, Exception E)
         {
-            CLogFile.Add(new CLogFileEntry(sMessage, EEventType.Info, (bVerbose) ? EVerbosity.Verbose : EVerbosity.Errors, E));
+            CLogFile.Add(new CLogFileEntry(sMessage, EEventType.Info, (bVerbose) ? EVerbosity.Verbose : EVerbosity.Default, E));
         }
         private void Log(string sMessage, bool bVerbose)
         {
@@ -201,7 +201,7 @@ namespace lastfmcore
             if (!bServerRunning)
             {
                 System.Diagnostics.ProcessStartInfo PSInfo = new System.Diagnostics.ProcessStartInfo();
-                PSInfo.FileName = CTools.GetAssemblyDir() + @"\BackgroundService.exe";
+                PSInfo.FileName = Path.Combine(CTools.GetAssemblyDir(), "BackgroundService.exe");
                 if (!System.IO.File.Exists(PSInfo.FileName))
                     throw new Exception("Cannot find BackgroundService.exe");
 

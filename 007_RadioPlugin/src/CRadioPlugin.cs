@@ -21,7 +21,7 @@ namespace RadioPlugin {
       RegistryKey oKey = null;
       try {
         // just open the appropriate registry keys, and fill in the appropriate values
-        oKey = Registry.CurrentUser.OpenSubKey("\\Software\\PocketScrobbler");
+        oKey = Registry.CurrentUser.OpenSubKey("Software\\PocketScrobbler");
         oResult.TrackName = (string)oKey.GetValue("Title");
         oResult.ArtistName = (string)oKey.GetValue("WM/OriginalArtist");
         oResult.AlbumName = (string)oKey.GetValue("WM/AlbumTitle");

@@ -107,7 +107,7 @@ namespace RegPlugin
                     // Counts a second only while the player's elapsed value moves, so paused
                     // playback does not advance iElapsed or raise OnPlaying.
                     if (!CurTrack.bHasBeenScrobbled &&
-                        CurTrack.ValidForScrobbling == TrackDataValidity.Valid && !CurTrack.IsEmpty &&
+                        CurTrack.ValidForScrobbling == TrackDataValidity.VALID && !CurTrack.IsEmpty &&
                         iTotalElapsed != iLastTotalElpased)
                     {
                         CurTrack.iElapsed = LastTrack.iElapsed + 1;
@@ -129,7 +129,7 @@ namespace RegPlugin
             {
                 // If the key or a value is missing, the exception is swallowed and the track is
                 // returned with whatever fields were filled so far.
-                key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"\System\State\MediaPlayer");
+                key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"System\State\MediaPlayer");
                 track.TrackName = (string)key.GetValue(@"Title");
                 track.ArtistName = (string)key.GetValue(@"WM/OriginalArtist");
                 track.AlbumName = (string)key.GetValue(@"WM/AlbumTitle");

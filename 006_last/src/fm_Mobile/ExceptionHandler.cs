@@ -19,10 +19,8 @@ namespace last.fm_Mobile
         {
             // The log is written only after the user dismisses this box.
             MessageBox.Show("A fatal error occured:"+ Environment.NewLine + Environment.NewLine + E.Message + Environment.NewLine + Environment.NewLine + "See stacktrace.txt for details. Pocket Scrobbler will be closed.");
-            string sLogFile = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            // The log goes next to the executable, e.g. "\Program Files\App\app.exe" gives
-            // "\Program Files\App\stacktrace.txt".
-            sLogFile = sLogFile.Substring(0, sLogFile.LastIndexOf("\\"));
+            // The log goes into the install folder, next to the executable.
+            string sLogFile = lastfmcore.CTools.GetAssemblyDir();
             sLogFile = sLogFile + "\\stacktrace.txt";
             StreamWriter f = null;
             // Appending keeps earlier crashes. Entries carry only the time of day.

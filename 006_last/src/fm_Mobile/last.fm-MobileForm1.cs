@@ -4,6 +4,7 @@ using Microsoft.Win32;
 using Microsoft.WindowsCE.Forms;
 using System.Threading;
 using lastfmcore;
+using last.fm_Mobile__Smartphone_;
 
 namespace last.fm_Mobile {
     /// <summary>

@@ -15,6 +15,8 @@ namespace last.fm_Mobile__Smartphone_
 		CCache Cache = new CCache();
 		String sApplicationCommandLine = "";
 		DateTime LastActivity = DateTime.Now;
+		bool bIsActive = true;
+		const int iMinutesToExit = 5;
 
 		IRadio Radio = new CRadio();
 
@@ -96,6 +98,10 @@ namespace last.fm_Mobile__Smartphone_
 		public MainForm(String[] args)
 		{
 			InitializeComponent();
+
+			// The setting is read once, so a change takes effect when the application restarts.
+			CSettings Settings = new CSettings();
+			ExitAppTimer.Enabled = Settings.GetOption("UsePersistentNotifications", "True") == "True";
 
 			// Joins the arguments with single spaces; the trailing space is trimmed below.
 			foreach (String s in args)
@@ -812,11 +818,11 @@ namespace last.fm_Mobile__Smartphone_
 		void InitializeInterProcessCommunication()
 		{
 			IPC.LaunchBackgroundService();
-			IPC.CreateServerThread(EAppRole.Service, true);
+			IPC.CreateServerThread(EAppRole.arUserInterface, true);
 			// Subscribes before announcing "UI READY", so the service's replies reach the handler.
 			// A later "UI READY?" from the service gets the same answer.
 			IPC.OnReceive += new IPCEvent(IPC_OnReceive);
-			IPC.SendData(EAppRole.Service, "UI READY");
+			IPC.SendData(EAppRole.arUserInterface, "UI READY");
 		}
 
 		string sLastLogLine = "";
@@ -862,7 +868,7 @@ namespace last.fm_Mobile__Smartphone_
 			}
 			if (sData.IndexOf("UI READY?") > -1)
 			{
-				IPC.SendData(EAppRole.Service, "UI READY");
+				IPC.SendData(EAppRole.arUserInterface, "UI READY");
 			}
 			if ((sData.IndexOf("UPDATE LOG") > -1) && (ActiveView == Views.viewEvents))
 			{
@@ -875,7 +881,7 @@ namespace last.fm_Mobile__Smartphone_
 			try
 			{
 
-				if (Track.bHasBeenScrobbled == false && Track.ValidForScrobbling == TrackDataValidity.Valid)
+				if (Track.bHasBeenScrobbled == false && Track.ValidForScrobbling == TrackDataValidity.VALID)
 				{
 					lblTrackTime.Text = ToTimeString(Track.iCountdown);
 					lblTrackTime.Visible = true;
@@ -912,10 +918,10 @@ namespace last.fm_Mobile__Smartphone_
 			if (Track.IsEmpty == false)
 				switch (Track.ValidForScrobbling)
 				{
-					case TrackDataValidity.TagIncomplete:
+					case TrackDataValidity.INVALID_TAG:
 						lblPlayStatus.Text = "Can't scrobble: Tag incomplete.";
 						break;
-					case TrackDataValidity.SecondsTooShort:
+					case TrackDataValidity.INVALID_LENGTH:
 						lblPlayStatus.Text = "Can't scrobble: Track too short.";
 						break;
 					default:
@@ -934,7 +940,7 @@ namespace last.fm_Mobile__Smartphone_
 		{
 			try
 			{
-				if (Track.ValidForScrobbling == TrackDataValidity.Valid)
+				if (Track.ValidForScrobbling == TrackDataValidity.VALID)
 				{
 					lblPlayStatus.Text = "Now playing:";
 					lblTrackArtist.Text = TruncateString(Track.ArtistName);
@@ -954,7 +960,7 @@ namespace last.fm_Mobile__Smartphone_
 			}
 			catch (Exception ex)
 			{
-				AddEvent(new CLogFileEntry("Error updating GUI: " + ex.Message, EEventType.Failure, ex));
+				AddEvent(new CLogFileEntry("Error updating GUI: " + ex.Message, EEventType.Error, ex));
 			}
 			LastActivity = DateTime.Now;
 		}
@@ -1036,7 +1042,7 @@ namespace last.fm_Mobile__Smartphone_
 		{
 			// Shows the event log first so the service's progress lines appear as they arrive.
 			ChangeView(Views.viewEvents);
-			IPC.SendData(EAppRole.Service, "SCROBBLE");
+			IPC.SendData(EAppRole.arUserInterface, "SCROBBLE");
 		}
 
 		private delegate void OnProgressMethodInvoker(object sender, LogEventArgs e);
@@ -1429,14 +1435,22 @@ namespace last.fm_Mobile__Smartphone_
 
 		private void ExitAppTimer_Tick_1(object sender, EventArgs e)
 		{
+			// "Start/Exit dynamically": a window left in the background without activity closes
+			// itself, and the launchers start it again. The service keeps running.
+			if (!bIsActive && LastActivity.AddMinutes(iMinutesToExit) < DateTime.Now)
+				this.Close();
 		}
 
 		private void MainForm_Activated(object sender, EventArgs e)
 		{
+			bIsActive = true;
+			LastActivity = DateTime.Now;
 		}
 
 		private void MainForm_Deactivate(object sender, EventArgs e)
 		{
+			bIsActive = false;
+			LastActivity = DateTime.Now;
 		}
 
 		#region Radio Methods
@@ -1612,31 +1626,31 @@ namespace last.fm_Mobile__Smartphone_
 			RadioTypes rt = (RadioTypes)cbxRadioStationType.SelectedIndex;
 			switch (rt)
 			{
-				case RadioTypes.Artist:
+				case RadioTypes.rtTag:
 					lblRadioParam1.Text = "Tag:";
 					break;
-				case RadioTypes.Group:
+				case RadioTypes.rtGroup:
 					lblRadioParam1.Text = "Group:";
 					break;
-				case RadioTypes.NeighboursOf:
+				case RadioTypes.rtNeighbours:
 					lblRadioParam1.Text = "Neighbours of:";
 					break;
-				case RadioTypes.Recommended:
+				case RadioTypes.rtRecommended:
 					lblRadioParam1.Text = "Recommended to:";
 					break;
-				case RadioTypes.Similar:
+				case RadioTypes.rtSimiliar:
 					lblRadioParam1.Text = "Similiar to:";
 					break;
-				case RadioTypes.Station:
+				case RadioTypes.rtUser:
 					lblRadioParam1.Text = "User:";
 					break;
-				case RadioTypes.Track:
+				case RadioTypes.rtLoved:
 					lblRadioParam1.Text = "Loved by:";
 					break;
-				case RadioTypes.Shuffle:
+				case RadioTypes.rtPlaylist:
 					lblRadioParam1.Text = "Playlist by:";
 					break;
-				case RadioTypes.UsertagShare:
+				case RadioTypes.rtUsertag:
 					lblRadioParam1.Text = "Usertag by:";
 					lblRadioParam2.Visible = true;
 					txtRadioParam2.Visible = true;
@@ -1687,6 +1701,24 @@ namespace last.fm_Mobile__Smartphone_
 			StartRadio();
 		}
 
+		private void StartRadio()
+		{
+			CSettings s = new CSettings();
+			CRadioInfo Info = new CRadioInfo();
+			Info.RadioType = (RadioTypes)cbxRadioStationType.SelectedIndex;
+			Info.sRadioParam1 = txtRadioParam1.Text.Trim();
+			Info.sRadioParam2 = txtRadioParam2.Text.Trim();
+			Info.sUsername = s.GetOption("username");
+			Info.sPassword = s.GetOption("password");
+			s = null;
+
+			lblLoading.Text = "Starting radio...";
+			ChangeView(Views.viewRadioLoading);
+			// Tuning and the first download run on a pool thread; the radio's events report back.
+			System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(Radio.StartRadio), Info);
+			LastActivity = DateTime.Now;
+		}
+
 		private void lblTurnUp_Click(object sender, EventArgs e)
 		{
 			Radio.TurnUp();
@@ -1720,7 +1752,7 @@ namespace last.fm_Mobile__Smartphone_
 		{
 			// Asks the background service to exit before closing the window. "Close this window"
 			// exits only this application and leaves the service running.
-			IPC.SendData(EAppRole.Service, "EXIT");
+			IPC.SendData(EAppRole.arUserInterface, "EXIT");
 			this.Close();
 		}
 

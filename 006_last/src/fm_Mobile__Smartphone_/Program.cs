@@ -49,10 +49,8 @@ namespace last.fm_Mobile__Smartphone_
         {
             MessageBox.Show("A fatal error occured:\r\n\r\n" + E.Message + "\r\n\r\nSee stacktrace.txt for details. Pocket Scrobbler will be closed.");
 
-            string fPath = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
-            // Cutting at the last backslash leaves the application's folder, so the log lands
-            // beside the executable.
-            fPath = fPath.Substring(0, fPath.LastIndexOf("\\"));
+            // The log lands in the install folder, beside the executable.
+            string fPath = CTools.GetAssemblyDir();
             fPath += "\\stacktrace.txt";
 
             StreamWriter sw = null;
