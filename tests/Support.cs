@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -156,6 +158,39 @@ namespace Tests
             }
             Watcher.Dispose();
             return bMet;
+        }
+
+        /// <summary>
+        /// Runs the body while a timer on this thread closes every message box it shows, and
+        /// returns their texts.
+        /// </summary>
+        public static List<string> CloseMessageBoxes(Action Body)
+        {
+            List<string> Texts = new List<string>();
+            System.Windows.Forms.Timer Closer = new System.Windows.Forms.Timer();
+            Closer.Interval = 200;
+            Closer.Tick += delegate
+            {
+                foreach (System.Windows.Forms.Form Box in new List<System.Windows.Forms.Form>(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()))
+                {
+                    FieldInfo Text = Box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                    if (Text != null)
+                    {
+                        Texts.Add((string)Text.GetValue(Box));
+                        Box.Close();
+                    }
+                }
+            };
+            Closer.Start();
+            try
+            {
+                Body();
+            }
+            finally
+            {
+                Closer.Dispose();
+            }
+            return Texts;
         }
 
         public static int FreePort()
