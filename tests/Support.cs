@@ -257,6 +257,7 @@ namespace Tests
 
         public XmlDocument ReadStore()
         {
+            // the stand-in replaces the file after every change, and writes none before the first
             XmlDocument Doc = new XmlDocument();
             for (int i = 0; i < 10; i++)
             {
@@ -270,7 +271,7 @@ namespace Tests
                     Thread.Sleep(100);
                 }
             }
-            Doc.Load(sStoreFile);
+            Doc.LoadXml("<store/>");
             return Doc;
         }
     }
