@@ -94,6 +94,8 @@ namespace lastfmcore
             try
             {
                 tl = new TcpListener(IPAddress.Loopback, Port);
+                // Lets a restarted side listen again while the last connections linger on the port.
+                tl.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 tl.Start();
                 Log("[SERVER] " + CurrentAppRole.ToString() + " listening", true);
 
