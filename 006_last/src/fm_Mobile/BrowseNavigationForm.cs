@@ -142,6 +142,7 @@ namespace last.fm_Mobile {
             this.cbxPageType.Items.Add("User");
             this.cbxPageType.Items.Add("Artist");
             this.cbxPageType.Items.Add("Track");
+            this.cbxPageType.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cbxPageType.Location = new System.Drawing.Point(3, 47);
             this.cbxPageType.Name = "cbxPageType";
             this.cbxPageType.Size = new System.Drawing.Size(69, 22);
