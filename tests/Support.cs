@@ -121,6 +121,28 @@ namespace Tests
             catch { }
         }
 
+        /// <summary>
+        /// Ids of the running processes whose command line holds every one of the parts.
+        /// </summary>
+        public static List<int> Running(params string[] Parts)
+        {
+            List<int> Ids = new List<int>();
+            foreach (string sDir in Directory.GetDirectories("/proc"))
+            {
+                int iId;
+                if (!int.TryParse(Path.GetFileName(sDir), out iId))
+                    continue;
+                try
+                {
+                    string sCommand = File.ReadAllText(Path.Combine(sDir, "cmdline")).Replace('\0', ' ');
+                    if (Parts.All(sPart => sCommand.Contains(sPart)) && !File.ReadAllText(Path.Combine(sDir, "stat")).Contains(") Z "))
+                        Ids.Add(iId);
+                }
+                catch (IOException) { }
+            }
+            return Ids;
+        }
+
         public static bool WaitFor(Func<bool> Condition, int iMilliseconds)
         {
             DateTime End = DateTime.Now.AddMilliseconds(iMilliseconds);
