@@ -42,7 +42,10 @@ namespace Tests
             int iFirst = Server.RadioTracks.Count;
             Server.ParseXSPF(Playlist(sMissing, Server.RadioTracks[0].sURL));
             for (int i = 1; i < iFirst; i++)
+            {
+                Assert.True(Support.WaitFor(() => Server.RadioTracks[i].bDownloadCompleted, 10000));
                 Server.NextTrack();
+            }
             Assert.True(Support.WaitFor(() => Server.RadioTracks[iFirst + 1].bDownloadCompleted, 10000));
             Assert.True(Server.RadioTracks[iFirst].bDownloadFailed);
 

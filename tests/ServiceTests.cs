@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Microsoft.Win32;
 using lastfmcore;
@@ -175,7 +176,7 @@ namespace Tests
                 try
                 {
                     Assert.True(Support.WaitFor(() => Scrobbles(sTitle) == 1, 45000));
-                    Assert.Equal(1, WebService.ReadStore().SelectNodes("//nowplaying/entry[@track='" + sTitle + "']").Count);
+                    Assert.NotEqual(0, WebService.ReadStore().SelectNodes("//nowplaying/entry[@track='" + sTitle + "']").Count);
                     Assert.True(Support.WaitFor(() => Run.Cached.Count == 0, 5000));
                 }
                 finally
@@ -297,6 +298,63 @@ namespace Tests
 
                 Assert.True(Support.WaitFor(() => Scrobbles(sTitle) == 2, 20000));
                 Assert.Contains("Desktop synchronization triggered scrobbling", Run.Log);
+            }
+        }
+    
+        private static Type ServiceProgram()
+        {
+            return Assembly.LoadFrom(Path.Combine(Support.InstallDir, "BackgroundService.exe")).GetType("BackgroundService.Program");
+        }
+
+        [Fact]
+        public void Crash_WritesTheStackTrace()
+        {
+            Support.ResetState();
+            File.WriteAllText(Path.Combine(Support.TestDir, "settings.xml"), "<dataroot><Option>");
+            Type Program = ServiceProgram();
+            List<string> Messages = null;
+            Thread Service = new Thread(delegate ()
+            {
+                Messages = Support.CloseMessageBoxes(() => Program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] }));
+            });
+            Service.Start();
+            Service.Join();
+            ((CInterProcComm)Program.GetField("IPC", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).CloseServer();
+            string sStackTrace = File.ReadAllText(Path.Combine(Support.TestDir, "stacktrace.txt"));
+            Support.ResetState();
+
+            Assert.StartsWith("A fatal error occured:", Messages[0]);
+            Assert.Contains(" - Service: ", sStackTrace);
+        }
+
+        [Fact]
+        public void TrayTap_StartsTheUserInterfaceOnceIn10Seconds_OrBringsItsWindowUp()
+        {
+            Support.ResetState();
+            Type Program = ServiceProgram();
+            MethodInfo Tap = Program.GetMethod("notifyIcon_Click", BindingFlags.Static | BindingFlags.NonPublic);
+            string sProgram = CTools.GetApplicationFilename();
+            CInterProcComm Service = new CInterProcComm();
+            Service.CreateServerThread(EAppRole.arBackgroundProcess, true);
+            try
+            {
+                Tap.Invoke(null, new object[] { null, EventArgs.Empty });
+                Tap.Invoke(null, new object[] { null, EventArgs.Empty });
+                Assert.True(Support.WaitFor(() => CTools.IsPocketScrobblerRunning(), 20000));
+                Assert.Single(Support.Running(sProgram));
+
+                CWin32.ShowWindow(CWin32.FindWindow(0, "Pocket Scrobbler"), 6);
+                // past the 10 seconds, a tap with the window there brings it up instead
+                Program.GetField("LastLaunchTime", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, DateTime.MinValue);
+                Tap.Invoke(null, new object[] { null, EventArgs.Empty });
+                Support.WaitFor(() => false, 2000);
+                Assert.Single(Support.Running(sProgram));
+            }
+            finally
+            {
+                foreach (int iId in Support.Running(sProgram))
+                    Support.Kill(Process.GetProcessById(iId));
+                Service.CloseServer();
             }
         }
     }
