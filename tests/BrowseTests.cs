@@ -85,6 +85,17 @@ namespace Tests
         }
 
         [Fact]
+        public void Browser_MarksOfflineWhichLinksAreInTheCache()
+        {
+            Navigate(NewBrowser(true), @"\user\carol.xml");
+            Navigate(NewBrowser(true), @"\friends\alice.xml");
+            string sHtml = File.ReadAllText(Navigate(NewBrowser(false), @"\friends\alice.xml"));
+
+            Assert.Matches(@"carol\.xml"" class=""LinkFileAvailableOffline", sHtml);
+            Assert.Matches(@"bob\.xml"" class=""LinkFileNotAvailableOffline", sHtml);
+        }
+
+        [Fact]
         public void Browser_GoesBackThroughItsHistory_ToTheHomepage()
         {
             CMetaBrowser Browser = NewBrowser(true);

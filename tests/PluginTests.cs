@@ -139,6 +139,26 @@ namespace Tests
         }
 
         [Fact]
+        public void SnapiAndHtcPlugins_RegisterTheirLauncherOnlyToStartAndExitDynamically()
+        {
+            // the Audio Manager has been started once
+            Registry.LocalMachine.CreateSubKey(@"Software\HTC\AudioManager\information").Close();
+            string[,] Plugins = { { @"\snapiplugin.dll", "PocketScrobbler.MediaPlayerTrackTitle" }, { @"\htcplugin.dll", "PocketScrobbler.HTCMediaPlayerTrackTitle" } };
+            foreach (string sDynamically in new string[] { "False", "True", "False" })
+            {
+                for (int i = 0; i < Plugins.GetLength(0); i++)
+                {
+                    new CSettings().SetOption("MediaPlayerInterface", Plugins[i, 0]);
+                    new CSettings().SetOption("UsePersistentNotifications", sDynamically);
+                    CMediaPlayer MediaPlayer = new CMediaPlayer();
+                    MediaPlayer.StartMonitoring();
+                    MediaPlayer.Dispose();
+                    Assert.Equal(sDynamically == "True", HasKey(Registry.CurrentUser, @"Software\Microsoft\WindowsMobile\Status\Launchers\" + Plugins[i, 1]));
+                }
+            }
+        }
+
+        [Fact]
         public void MediaPlayer_ListsThePluginsWithTheirNames()
         {
             CMediaPlayer MediaPlayer = new CMediaPlayer();

@@ -24,6 +24,23 @@ namespace Tests
         }
 
         [Fact]
+        public void RadioServer_BuffersTheFirstTrackOfAStationFirst()
+        {
+            CRadioServer Server = new CRadioServer();
+            List<string> Progress = new List<string>();
+            int iFinished = 0;
+            Server.OnProgress += delegate (object sender, LogEventArgs e) { lock (Progress) Progress.Add(e.sMessage); };
+            Server.OnFinish += delegate { iFinished++; };
+            Server.bIsRunning = true;
+            Server.InitializeRadio(RadioTypes.rtTag, "rock", null, CWebServiceStandIn.sUser, CTools.CalculateMD5(CWebServiceStandIn.sPassword));
+            Assert.True(Support.WaitFor(() => iFinished == 1, 10000));
+
+            Assert.True(Server.RadioTracks[0].bDownloadCompleted);
+            Assert.Contains("Buffering track #0", Progress);
+            Server.StopRadio();
+        }
+
+        [Fact]
         public void RadioServer_GoesOnAfterAFailedDownload_AndGivesUpAfterThree()
         {
             CRadioServer Server = new CRadioServer();
@@ -41,7 +58,7 @@ namespace Tests
             string sMissing = "http://play.last.fm/user/missing.mp3";
             int iFirst = Server.RadioTracks.Count;
             Server.ParseXSPF(Playlist(sMissing, Server.RadioTracks[0].sURL));
-            for (int i = 1; i < iFirst; i++)
+            for (int i = 0; i < iFirst; i++)
             {
                 Assert.True(Support.WaitFor(() => Server.RadioTracks[i].bDownloadCompleted, 10000));
                 Server.NextTrack();

@@ -84,7 +84,7 @@ namespace SNAPIPlugin
         private void RegisterPersistentNotification()
         {
             CSettings oSettings = new CSettings();
-            string sOptions = oSettings.GetOption("LaunchOnNewTrack", "True");
+            string sOptions = oSettings.GetOption("UsePersistentNotifications", "True");
 
             if (sOptions == "True")
             {

@@ -135,7 +135,7 @@ namespace HTCPlugin
             CSettings set = new CSettings();
             // Note that plugin_registerpersistent won't be called unless this has been 
             // enabled, on first run or after PS restarted so CTools can enable the handler.
-            string bLaunchOnNewTrack = set.GetOption("LaunchOnNewTrack", "True");
+            string bLaunchOnNewTrack = set.GetOption("UsePersistentNotifications", "True");
 
             string sKey = GetAudioManagerKey();
             if (sKey != "")

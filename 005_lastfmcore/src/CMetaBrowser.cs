@@ -983,7 +983,7 @@ namespace lastfmcore
                     {
                         if (sPath.Trim()[0] != '*')
                         {
-                            if (sPath.IndexOf("#") > -1 || File.Exists(sPath))
+                            if (sPath.IndexOf("#") > -1 || File.Exists(@"\" + sPath))
                             {
                                 sResult = sResult.Replace(m.Groups[1].ToString(), m.Groups[1].ToString() + @""" class=""LinkFileAvailableOffline");
                             }

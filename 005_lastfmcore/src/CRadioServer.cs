@@ -41,7 +41,7 @@ namespace lastfmcore
         /// <summary>
         /// Advanced before each lookup in GetTrack, so it points one past the previous track.
         /// </summary>
-        private int iCurrentTrack;
+        private int iCurrentTrack = -1;
 
         private bool bPreparingNextTrack;
         public bool bIsRunning;
@@ -607,7 +607,7 @@ namespace lastfmcore
             sFriendlyName = "";
             // Returns all tuning state to its initial values, so the next InitializeRadio begins
             // with an empty playlist.
-            iCurrentTrack = 0;
+            iCurrentTrack = -1;
             iDownloadFailures = 0;
         }
 
