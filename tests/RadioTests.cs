@@ -24,24 +24,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RadioServer_BuffersTheFirstTrackOfAStationFirst()
-        {
-            CRadioServer Server = new CRadioServer();
-            List<string> Progress = new List<string>();
-            int iFinished = 0;
-            Server.OnProgress += delegate (object sender, LogEventArgs e) { lock (Progress) Progress.Add(e.sMessage); };
-            Server.OnFinish += delegate { iFinished++; };
-            Server.bIsRunning = true;
-            Server.InitializeRadio(RadioTypes.rtTag, "rock", null, CWebServiceStandIn.sUser, CTools.CalculateMD5(CWebServiceStandIn.sPassword));
-            Assert.True(Support.WaitFor(() => iFinished == 1, 10000));
-
-            Assert.True(Server.RadioTracks[0].bDownloadCompleted);
-            Assert.Contains("Buffering track #0", Progress);
-            Server.StopRadio();
-        }
-
-        [Fact]
-        public void RadioServer_GoesOnAfterAFailedDownload_AndGivesUpAfterThree()
+        public void RadioServer_BuffersAStationsFirstTrackFirst_GoesOnAfterAFailedDownload_AndGivesUpAfterThree()
         {
             CRadioServer Server = new CRadioServer();
             List<string> Progress = new List<string>();
@@ -53,6 +36,9 @@ namespace Tests
             Server.bIsRunning = true;
             Server.InitializeRadio(RadioTypes.rtTag, "rock", null, CWebServiceStandIn.sUser, CTools.CalculateMD5(CWebServiceStandIn.sPassword));
             Assert.True(Support.WaitFor(() => iFinished == 1, 10000));
+            // a station's first track is buffered first
+            Assert.True(Server.RadioTracks[0].bDownloadCompleted);
+            Assert.Contains("Buffering track #0", Progress);
 
             // the service serves no audio at a location it did not hand out
             string sMissing = "http://play.last.fm/user/missing.mp3";
