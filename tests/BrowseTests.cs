@@ -82,6 +82,10 @@ namespace Tests
 
             Assert.EndsWith("online.htm", Navigate(Offline, @"\user\bob.xml"));
             Assert.EndsWith(@"\user\bob.xml", Offline.sFormerRequest);
+
+            // a cached page cut off is written again
+            File.WriteAllText(Online.GetCacheLocation() + @"\user\alice.xml", "<user");
+            Assert.Contains("Alice Liddell", File.ReadAllText(Navigate(Online, @"\user\alice.xml")));
         }
 
         [Fact]
@@ -233,6 +237,13 @@ namespace Tests
             Assert.Equal("The Lanterns", Track.GetAttribute("artist"));
             Assert.Equal("Paper Boats", Track.GetAttribute("title"));
             Assert.False(Browser.bLastPageWasProfile);
+
+            // a colon in the cache's folder stays; only the names are made safe
+            string sCache = Path.Combine(Path.GetTempPath(), "web:" + Guid.NewGuid().ToString("N"));
+            new CSettings().SetOption("BrowsingCache", sCache);
+            Navigate(Browser, @"\user\bob.xml");
+            Assert.True(File.Exists(Path.Combine(sCache, "cache", "user", "bob.xml")));
+            Directory.Delete(sCache, true);
         }
     }
 }

@@ -223,6 +223,14 @@ namespace Tests
 
             Assert.True(Watch.ElapsedMilliseconds > 2000, "waited " + Watch.ElapsedMilliseconds + " ms");
             Assert.Single(new CCache().RetrieveCachedTracks());
+
+            // held past the 10 s wait: the new track is not added, and the cached ones stay
+            Info.Arguments = Info.Arguments.Replace("3000", "12000");
+            Holder = Process.Start(Info);
+            Assert.Equal("held", Holder.StandardOutput.ReadLine());
+            new CCache().AddToCache(Track("B", "Two", 180, 100));
+            Holder.WaitForExit();
+            Assert.Equal(new string[] { "One" }, Names(new CCache().RetrieveCachedTracks()));
         }
 
         [Fact]
@@ -232,11 +240,15 @@ namespace Tests
             CInterProcComm UserInterface = new CInterProcComm();
             List<string> Received = new List<string>();
             Service.OnReceive += delegate (object sender, string sData) { lock (Received) Received.Add(sData); };
+            Service.OnReceive += delegate (object sender, string sData) { if (sData == "BOOM") throw new InvalidOperationException(sData); };
             Service.CreateServerThread(EAppRole.arBackgroundProcess, true);
             UserInterface.CreateServerThread(EAppRole.arUserInterface, true);
             try
             {
                 Assert.True(Support.WaitFor(() => UserInterface.IsServerRunning(), 5000));
+                // a subscriber that throws loses its message only
+                UserInterface.SendData(EAppRole.arUserInterface, "BOOM");
+                Assert.True(Support.WaitFor(() => { lock (Received) return Received.Contains("BOOM"); }, 5000));
                 UserInterface.SendData(EAppRole.arUserInterface, "SCROBBLE");
                 Assert.True(Support.WaitFor(() => { lock (Received) return Received.Contains("SCROBBLE"); }, 5000));
                 Assert.True(UserInterface.TestConnection());

@@ -85,6 +85,35 @@ namespace Tests
         }
 
         [Fact]
+        public void RegPlugin_TakesATrackPlayedAgainFromItsStartAsANewOne()
+        {
+            new CSettings().SetOption("MediaPlayerInterface", @"\regplugin.dll");
+            string sTitle = "Again " + Guid.NewGuid().ToString("N");
+            CMediaPlayer MediaPlayer = new CMediaPlayer();
+            Process Player = null;
+            try
+            {
+                int iNewTracks = 0;
+                MediaPlayer.OnNewTrack += delegate { iNewTracks++; };
+                MediaPlayer.StartMonitoring();
+                Support.Pump(() => false, 1500);
+                Player = Support.Play("Some Artist", sTitle, "Some Album", 40, false);
+                Assert.True(Support.Pump(() => MediaPlayer.CurrentTrack.iElapsed >= 5, 20000));
+                int iBefore = iNewTracks;
+                Support.Kill(Player);
+                Player = Support.Play("Some Artist", sTitle, "Some Album", 40, false);
+                Assert.True(Support.Pump(() => iNewTracks > iBefore, 10000));
+                Assert.InRange(MediaPlayer.CurrentTrack.iElapsed, 0, 2);
+            }
+            finally
+            {
+                if (Player != null)
+                    Support.Kill(Player);
+                MediaPlayer.Dispose();
+            }
+        }
+
+        [Fact]
         public void RegPlugin_NeverCountsATrackWithoutArtist()
         {
             new CSettings().SetOption("MediaPlayerInterface", @"\regplugin.dll");
@@ -184,6 +213,9 @@ namespace Tests
         {
             new CSettings().SetOption("MediaPlayerInterface", @"\lastfmcore.dll");
             List<string> Messages = null;
+            // Windows Forms is set up on this thread first: Mono's timers tick only while the
+            // thread that first used it lives.
+            System.Windows.Forms.Application.DoEvents();
             // Application.Exit after the message ends that thread's loop, so it runs on its own.
             Thread Starter = new Thread(delegate ()
             {

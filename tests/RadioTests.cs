@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using lastfmcore;
 using Xunit;
 
@@ -80,6 +81,15 @@ namespace Tests
                 Assert.True(Support.WaitFor(() => Tracks.Count == 2, 15000));
                 Assert.NotEqual(Tracks[0], Tracks[1]);
                 Assert.Single(Support.Running("madplay.exe", Support.TestDir));
+
+                // the server gives up (as after three failed downloads) and removes the buffers: the
+                // decoder's end, without a current track, asks for a next one, which the stopped
+                // station cannot give, and the radio reports it
+                List<string> Failures = new List<string>();
+                Radio.OnFailure += delegate (object sender, LogEventArgs e) { lock (Failures) Failures.Add(e.sMessage); };
+                ((CRadioServer)typeof(CRadio).GetField("RadioServer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Radio)).StopRadio();
+                Assert.True(Support.WaitFor(() => { lock (Failures) return Failures.Count > 0; }, 10000));
+                Assert.Contains("Failed to tune radio", Failures[0]);
             }
             finally
             {

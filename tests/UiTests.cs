@@ -259,6 +259,18 @@ namespace Tests
                 InvokeClick(Field<LinkLabel>(Form, "lblChooseRecent"));
                 Assert.Equal("rock", Text(Form, "txtRadioParam1"));
                 Assert.True(Field<Panel>(Form, "pnlRadio").Visible);
+
+                // a station of another type keeps its second parameter
+                CRadioHistoryEntry Usertag = new CRadioHistoryEntry();
+                Usertag.RadioType = RadioTypes.rtUsertag;
+                Usertag.sParam1 = "bob";
+                Usertag.sParam2 = "chill";
+                new CRadioHistory().Add(Usertag);
+                InvokeClick(Field<LinkLabel>(Form, "lblRadioRecentStations"));
+                Recent.SelectedIndex = Recent.Items.Count - 1;
+                InvokeClick(Field<LinkLabel>(Form, "lblChooseRecent"));
+                Assert.Equal("Usertag by:", Text(Form, "lblRadioParam1"));
+                Assert.Equal("chill", Text(Form, "txtRadioParam2"));
             });
         }
 

@@ -45,6 +45,14 @@ namespace Tests
 
             Assert.Equal(3, Count("//scrobbles/scrobble[@user='alice' and @track='" + sTitle + "' and @album='Some Album' and @length='200']"));
             Assert.Equal(1, Count("//nowplaying/entry[@track='" + sTitle + " now']"));
+
+            // another client's handshake ends this session: the refused packet stays refused, the next one handshakes again
+            CAudioscrobblerRequest Other = new CAudioscrobblerRequest();
+            Other.Proxy = CTools.GetProxy();
+            Other.SendNowPlaying(Track(sTitle + " other"));
+            Assert.False(Request.SubmitTrack(new List<IAudioscrobblerTrack> { Track(sTitle + " later") }));
+            Assert.True(Request.SubmitTrack(new List<IAudioscrobblerTrack> { Track(sTitle + " later") }));
+            Assert.Equal(1, Count("//scrobbles/scrobble[@track='" + sTitle + " later']"));
         }
 
         [Fact]

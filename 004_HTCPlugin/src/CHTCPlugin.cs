@@ -311,10 +311,10 @@ namespace HTCPlugin
                 CurTrack.ArtistName = NewTrack.ArtistName;
                 CurTrack.AlbumName = NewTrack.AlbumName;
                 CurTrack.TrackLength = NewTrack.TrackLength;
-                CurTrack.TrackPlayed = DateTime.Now.Subtract(new TimeSpan(0, 0, 0, CurTrack.iElapsed, 0));
                 // The elapsed count restarts at zero only here, so time counted for the previous
-                // title never carries into the new one.
+                // title never carries into the new one, nor into its start time.
                 CurTrack.iElapsed = 0;
+                CurTrack.TrackPlayed = DateTime.Now.Subtract(new TimeSpan(0, 0, 0, CurTrack.iElapsed, 0));
                 CurTrack.bHasBeenScrobbled = false;
                 sLastTrack = CurTrack.TrackName;
 

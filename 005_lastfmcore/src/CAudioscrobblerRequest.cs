@@ -26,8 +26,8 @@ namespace lastfmcore
 		private string sNowPlayingUrl = "";
 		private string sSubmissionUrl = "";
 		/// <summary>
-		/// Set once a handshake succeeds and never cleared in this class, so a later BADSESSION
-		/// reply does not by itself trigger a new handshake.
+		/// Set once a handshake succeeds and cleared by a BADSESSION reply, so the next request
+		/// handshakes again.
 		/// </summary>
 		private bool bHandshakeSuccessful;
 
@@ -172,6 +172,8 @@ namespace lastfmcore
 						if (returnstring.Length > 0 && returnstring[0] != "OK")
 						{
 							string sResponse = TranslateServerResponse(returnstring[0]);
+							if (returnstring[0].Trim() == "BADSESSION")
+								bHandshakeSuccessful = false;
 							RaiseEvent("Server error on NowPlaying. " + sResponse,
 								EVerbosity.Verbose, EEventType.Error);
 						}
@@ -391,6 +393,8 @@ namespace lastfmcore
 							{
 								r = false;
 								string sResponse = TranslateServerResponse(returnstring[0]);
+								if (returnstring[0].Trim() == "BADSESSION")
+									bHandshakeSuccessful = false;
 
 								RaiseEvent("Server error on submission. " + sResponse,
 									EVerbosity.Default, EEventType.Error);

@@ -235,9 +235,9 @@ namespace lastfmcore
             string[] f = Directory.GetFiles(sDir, "*.*");
             foreach (string sFile in f)
             {
-                // This is a case-sensitive substring match anywhere in the path, so ".MP3" is
-                // missed and "a.mp3.txt" is included.
-                if ((sFile.IndexOf(".mp3") > -1) || (sFile.IndexOf(".wma") > -1))
+                // This is a substring match anywhere in the path, in any case, so ".MP3" is
+                // found and "a.mp3.txt" is included.
+                if ((sFile.ToLower().IndexOf(".mp3") > -1) || (sFile.ToLower().IndexOf(".wma") > -1))
                     lstFiles.Add(sFile);
             }
 

@@ -35,12 +35,14 @@ namespace lastfmcore {
                 CMutex mutexCache = new CMutex(CACHE_MUTEX_NAME);
                 // If the lock is not obtained within 10 s, the cache reads as empty.
                 if (mutexCache.TryLock(10000)) {
+                    bool bLocked = true;
                     try {
                         XmlDocument docCache = new XmlDocument();
                         docCache.Load(sFilename);
                         // The lock is released as soon as the file is loaded, because parsing
                         // works on the in-memory document.
                         mutexCache.Unlock();
+                        bLocked = false;
                         XmlNodeList Nodes = docCache.GetElementsByTagName("TrackData");
                         CTrackData Track = null;
                         foreach (XmlNode td in Nodes) {
@@ -67,8 +69,8 @@ namespace lastfmcore {
                         // assume the cache file is corrupted, ignore its content
                     }
                     finally {
-                        //make sure, the mutex is really freed
-                        mutexCache.Unlock();
+                        //make sure, the mutex is really freed, but only once: a caller may hold it too
+                        if (bLocked) mutexCache.Unlock();
                     }
                 }
             }
@@ -76,19 +78,26 @@ namespace lastfmcore {
         }
 
         public void DeleteTrackFromCache(IAudioscrobblerTrack Track) {
-            IList<IAudioscrobblerTrack> Cached = RetrieveCachedTracks();
-            // Entries must be CTrackData, or the cast throws. The break is needed: continuing the
-            // foreach after Remove would throw. Only the first match is removed.
-            foreach (CTrackData TrackCached in Cached) {
-                if (TrackCached.AlbumName == Track.AlbumName &&
-                    TrackCached.ArtistName == Track.ArtistName &&
-                    TrackCached.TrackName == Track.TrackName &&
-                    TrackCached.TrackPlayed == Track.TrackPlayed) {
-                    Cached.Remove(TrackCached);
-                    break;
+            CMutex mutexCache = new CMutex(CACHE_MUTEX_NAME);
+            if (!mutexCache.TryLock(10000)) return;
+            try {
+                IList<IAudioscrobblerTrack> Cached = RetrieveCachedTracks();
+                // Entries must be CTrackData, or the cast throws. The break is needed: continuing the
+                // foreach after Remove would throw. Only the first match is removed.
+                foreach (CTrackData TrackCached in Cached) {
+                    if (TrackCached.AlbumName == Track.AlbumName &&
+                        TrackCached.ArtistName == Track.ArtistName &&
+                        TrackCached.TrackName == Track.TrackName &&
+                        TrackCached.TrackPlayed == Track.TrackPlayed) {
+                        Cached.Remove(TrackCached);
+                        break;
+                    }
                 }
+                UpdateCache(Cached);
             }
-            UpdateCache(Cached);
+            finally {
+                mutexCache.Unlock();
+            }
         }
 
         private void UpdateCache(IList<IAudioscrobblerTrack> Cached) {
@@ -97,32 +106,45 @@ namespace lastfmcore {
             // If the lock is not obtained within 10 s, nothing is written.
             if (mutexCache.TryLock(10000)) {
                 // to speed up this method, better use an xmltextwriter
-                XmlTextWriter cache = new XmlTextWriter(sFilename, null);
-                cache.Formatting = Formatting.Indented;
-                cache.WriteStartDocument(false);
-                cache.WriteStartElement("dataroot");
-                foreach (CTrackData td in Cached) {
-                    cache.WriteStartElement("TrackData");
-                    cache.WriteElementString("Artist", td.ArtistName);
-                    cache.WriteElementString("Track", td.TrackName);
-                    cache.WriteElementString("Album", td.AlbumName);
-                    cache.WriteElementString("Length", td.TrackLength.ToString());
-                    cache.WriteElementString("DateTime", td.TrackPlayed.ToString(sDateTimeFormat,
-                                                                                CultureInfo.CreateSpecificCulture(
-                                                                                    "EN-US").DateTimeFormat));
+                XmlTextWriter cache = null;
+                try {
+                    cache = new XmlTextWriter(sFilename, null);
+                    cache.Formatting = Formatting.Indented;
+                    cache.WriteStartDocument(false);
+                    cache.WriteStartElement("dataroot");
+                    foreach (CTrackData td in Cached) {
+                        cache.WriteStartElement("TrackData");
+                        cache.WriteElementString("Artist", td.ArtistName);
+                        cache.WriteElementString("Track", td.TrackName);
+                        cache.WriteElementString("Album", td.AlbumName);
+                        cache.WriteElementString("Length", td.TrackLength.ToString());
+                        cache.WriteElementString("DateTime", td.TrackPlayed.ToString(sDateTimeFormat,
+                                                                                    CultureInfo.CreateSpecificCulture(
+                                                                                        "EN-US").DateTimeFormat));
+                        cache.WriteEndElement();
+                    }
                     cache.WriteEndElement();
+                    cache.Flush();
                 }
-                cache.WriteEndElement();
-                cache.Flush();
-                cache.Close();
-                mutexCache.Unlock();
+                finally {
+                    if (cache != null) cache.Close();
+                    mutexCache.Unlock();
+                }
             }
         }
 
         public void AddToCache(CTrackData Track) {
-            IList<IAudioscrobblerTrack> Cached = RetrieveCachedTracks();
-            Cached.Add(Track);
-            UpdateCache(Cached);
+            // The lock is held from the read to the write, so no other change falls between them.
+            CMutex mutexCache = new CMutex(CACHE_MUTEX_NAME);
+            if (!mutexCache.TryLock(10000)) return;
+            try {
+                IList<IAudioscrobblerTrack> Cached = RetrieveCachedTracks();
+                Cached.Add(Track);
+                UpdateCache(Cached);
+            }
+            finally {
+                mutexCache.Unlock();
+            }
         }
 
         public bool HasTrackBeenCachedYet(CTrackData Track) {
@@ -149,20 +171,27 @@ namespace lastfmcore {
         }
 
         public void DeleteTrackFromCache(IList<IAudioscrobblerTrack> tracks) {
-            IList<IAudioscrobblerTrack> Cached = RetrieveCachedTracks();
-            // Each given track removes at most one matching entry.
-            foreach (CTrackData Track in tracks) {
-                foreach (CTrackData TrackCached in Cached) {
-                    if (TrackCached.AlbumName == Track.AlbumName &&
-                        TrackCached.ArtistName == Track.ArtistName &&
-                        TrackCached.TrackName == Track.TrackName &&
-                        TrackCached.TrackPlayed == Track.TrackPlayed) {
-                        Cached.Remove(TrackCached);
-                        break;
+            CMutex mutexCache = new CMutex(CACHE_MUTEX_NAME);
+            if (!mutexCache.TryLock(10000)) return;
+            try {
+                IList<IAudioscrobblerTrack> Cached = RetrieveCachedTracks();
+                // Each given track removes at most one matching entry.
+                foreach (CTrackData Track in tracks) {
+                    foreach (CTrackData TrackCached in Cached) {
+                        if (TrackCached.AlbumName == Track.AlbumName &&
+                            TrackCached.ArtistName == Track.ArtistName &&
+                            TrackCached.TrackName == Track.TrackName &&
+                            TrackCached.TrackPlayed == Track.TrackPlayed) {
+                            Cached.Remove(TrackCached);
+                            break;
+                        }
                     }
                 }
+                UpdateCache(Cached);
             }
-            UpdateCache(Cached);
+            finally {
+                mutexCache.Unlock();
+            }
         }
     }
 }

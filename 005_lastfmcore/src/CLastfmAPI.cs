@@ -14,7 +14,7 @@ namespace lastfmcore {
     /// reused by every authenticated call.
     /// </summary>
     public class CLastfmAPI {
-        private const string audioscrobblerBaseUri = "http://ws.audioscrobbler.com/2.0/";
+        private const string audioscrobblerBaseUri = "https://ws.audioscrobbler.com/2.0/";
         private DateTime LastRequest = DateTime.MinValue;
         private string sSessionKey;
         /// <summary>
@@ -149,6 +149,7 @@ namespace lastfmcore {
                     if (webResponse.StatusCode == HttpStatusCode.Forbidden) {
                         sServerResponse += " (403)";
                     }
+                    webResponse.Close();
                 }
                 else {
                     // No HTTP response exists (for example a name-resolution failure or a
@@ -189,7 +190,7 @@ namespace lastfmcore {
                 sParameters.Add("authToken", CTools.CalculateMD5(sUsername + sPassword));
 
                 string sResponse = "";
-                bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+                bool bRequestOk = SendRequest(sParameters, true, out sResponse);
                 if (bRequestOk) {
                     if (WasRequestSuccessful(sResponse)) {
                         XmlDocument oDoc = new XmlDocument();
@@ -246,7 +247,7 @@ namespace lastfmcore {
             bool bRetVal = false;
             sErrorMessage = "";
             sRadioFriendlyName = "";
-            if (sSession != "") {
+            if (!string.IsNullOrEmpty(sSession)) {
                 SortedList<string, string> sParameters = GenerateBaseParameters("radio.tune", true);
                 sParameters.Add("station", sLastfmRadioUrl);
                 string sResponse = "";
@@ -286,7 +287,7 @@ namespace lastfmcore {
             bool bRetVal = false;
             sErrorMessage = "";
             sXspfPlaylist = "";
-            if (sSession != "") {
+            if (!string.IsNullOrEmpty(sSession)) {
                 SortedList<string, string> sParameters = GenerateBaseParameters("radio.getPlaylist", true);
                 string sResponse = "";
                 bool bRequestOk = SendRequest(sParameters, false, out sResponse);
@@ -314,7 +315,7 @@ namespace lastfmcore {
             sParameters.Add("api_key", CTools.GetAPIKey());
             if (bDoesRequireAuthentication) {
                 // session key needed
-                if (sSession != "")
+                if (!string.IsNullOrEmpty(sSession))
                     sParameters.Add("sk", sSession);
                 else
                     throw new Exception("Internal error: GenerateBaseParameters was called to create parameters " + 
@@ -398,8 +399,8 @@ namespace lastfmcore {
         }
 
         /// <summary>
-        /// Set to empty rather than null. The session checks compare with "", and Authenticate then
-        /// logs in again.
+        /// Set to empty rather than null. The session checks take both as no session, and
+        /// Authenticate then logs in again.
         /// </summary>
         public void ResetSession() {
             sSession = "";
@@ -438,14 +439,14 @@ namespace lastfmcore {
                             // Only the image with size="large" is used. If there is none,
                             // SelectSingleNode returns null and the remaining fields stay default.
                             wsEvent.sImageUrl = nodeEvent.SelectSingleNode("image[@size=\"large\"]").InnerText;
-                            // Try to parse date. First version: with time 'Sat, 29 Nov 2008 15:12:29'.
+                            // Try to parse date: with time 'Sat, 29 Nov 2008 15:12:29', or without.
                             wsEvent.StartDate = DateTime.ParseExact(nodeEvent["startDate"].InnerText,
-                                                                         "ddd, dd MMM yyyy HH':'mm':'ss",
+                                                                         new string[] { "ddd, dd MMM yyyy HH':'mm':'ss", "ddd, dd MMM yyyy" },
                                                                          new System.Globalization.CultureInfo(
-                                                                             "EN-GB"));
-                            // Reached only when startDate matched the format with a time. A
-                            // date-only value stops parsing before this line here, whereas
-                            // ArtistGetEvents falls back for it.
+                                                                             "EN-GB"), DateTimeStyles.None);
+                            // Reached only when startDate matched one of the formats. Any other
+                            // value stops parsing before this line here, whereas ArtistGetEvents
+                            // falls back for it.
                             wsEvent.sTitle = nodeEvent["title"].InnerText;
                             wsEvent.sVenueCity = nodeEvent["venue"]["location"]["city"].InnerText;
                             // Stored as "longitude,latitude" in that order: long 13.4 and lat 52.5
@@ -508,10 +509,10 @@ namespace lastfmcore {
                         Event.iAttendanceCount = Int32.Parse(nodeEvent["attendance"].InnerText);
                         Event.sDescription = nodeEvent["description"].InnerText;
                         Event.sImageUrl = nodeEvent.SelectSingleNode("image[@size=\"large\"]").InnerText;
-                        // Try to parse date. First version: with time 'Sat, 29 Nov 2008 15:12:29'.
+                        // Try to parse date: with time 'Sat, 29 Nov 2008 15:12:29', or without.
                         Event.StartDate = DateTime.ParseExact(nodeEvent["startDate"].InnerText,
-                                                                     "ddd, dd MMM yyyy HH':'mm':'ss",
-                                                                     new System.Globalization.CultureInfo("EN-GB"));
+                                                                     new string[] { "ddd, dd MMM yyyy HH':'mm':'ss", "ddd, dd MMM yyyy" },
+                                                                     new System.Globalization.CultureInfo("EN-GB"), DateTimeStyles.None);
                         Event.sTitle = nodeEvent["title"].InnerText;
                         Event.sVenueCity = nodeEvent["venue"]["location"]["city"].InnerText;
                         Event.sVenueCoordinates = nodeEvent["venue"]["location"]["geo:point"]["geo:long"].InnerText +
@@ -608,7 +609,7 @@ namespace lastfmcore {
 
         /// <summary>
         /// Works like UserGetEvents, except the attendance status is always -1 and a start date
-        /// without a time is still accepted.
+        /// that cannot be read is still accepted.
         /// </summary>
         public bool ArtistGetEvents(string sArtist, out IList<WebServices_Event> Events, out string sErrorMessage) {
             bool bRetVal = false;

@@ -53,8 +53,8 @@ namespace lastfmcore
 
           public void Start(int iExpectedRuntime)
           {
-              // Set only here, not in Continue, so Runtime always measures from the first launch
-              // of this file.
+              // Set here from the first launch of this file; Continue moves it on by the time the
+              // player stood still, so Runtime counts only the time played.
               LaunchTime = DateTime.Now;
 
               m_iExpectedRuntime = iExpectedRuntime;
@@ -103,6 +103,7 @@ namespace lastfmcore
               if (m_Process != null)
               {
                   m_Process.Exited -= new EventHandler(m_Process_Exited);
+                  m_Process.Close();
                   m_Process = null;
               }
               
@@ -114,10 +115,12 @@ namespace lastfmcore
           public void Continue()
           {
               // Resumes at the elapsed seconds. Expected 240 and exited at 95 relaunches with
-              // -s95; after a later exit at 200 seconds since Start it resumes at 200.
+              // -s95; after a later exit 105 seconds after that relaunch it resumes at 200.
               if (!this.bEndOfFileReached)
               {
-                  LaunchMadPlay((int)Runtime.TotalSeconds);
+                  TimeSpan Played = Runtime;
+                  LaunchTime = DateTime.Now.Subtract(Played);
+                  LaunchMadPlay((int)Played.TotalSeconds);
                   this.bIsPlaying = true;
               }
           }
@@ -150,11 +153,12 @@ namespace lastfmcore
               if (!bHasBeenStopped)  //Event triggered by our own Stop() method?
               {
                   StopTime = DateTime.Now;
+                  // Cleared before the handlers run, so one that resumes playback is not undone.
+                  bIsPlaying = false;
                   if (OnPlaybackEnded != null)
                   {
                       OnPlaybackEnded(this, null);
                   }
-                  bIsPlaying = false;
               }
           }
 

@@ -973,8 +973,12 @@ namespace lastfmcore
    RegexOptions.IgnoreCase);
 
             Match m;
+            // Each target is marked once, as the replace below marks all its occurrences.
+            IList<string> lMarked = new List<string>();
             for (m = r.Match(sHTML); m.Success; m = m.NextMatch())
             {
+                if (lMarked.Contains(m.Groups[1].ToString())) continue;
+                lMarked.Add(m.Groups[1].ToString());
                 string sPath = m.Groups[1].ToString().Replace("/", @"\");
                 if (sPath.IndexOf(".css") == -1)
                 {
@@ -1041,8 +1045,11 @@ namespace lastfmcore
             }
 
 
-            sXMLFile = sXMLFile.Replace("?", "_");
-            sXMLFile = sXMLFile.Replace(":", "_");
+            // Only the names in the file name are made safe; the folder may hold a colon.
+            if (sParam1 != "")
+                sXMLFile = sXMLFile.Replace(sParam1, sParam1.Replace("?", "_").Replace(":", "_"));
+            if (sParam2 != "")
+                sXMLFile = sXMLFile.Replace(sParam2, sParam2.Replace("?", "_").Replace(":", "_"));
             if (sParam1.IndexOf("/") > -1)
             {
                 sXMLFile = sXMLFile.Replace(sParam1, sParam1.Replace("/", "_"));
@@ -1098,6 +1105,8 @@ namespace lastfmcore
                     } 
                     catch (Exception e1)
                     {
+                        // an unreadable cached page is generated again
+                        bIsAvailable = false;
                         if (OnError != null)
                         {
                             OnError(this, new LogEventArgs("Browsing: Could not determine timestamp of " + sXMLFile + "; " + e1.Message, EEventType.Error));

@@ -123,8 +123,9 @@ namespace lastfmcore
             DisableTimer();
 
             // The player stopped before the end of the file while the download is still
-            // incomplete, so this is an underrun rather than the end of a track.
-            if (!Player.bEndOfFileReached && !CurrentTrack.bDownloadCompleted)
+            // incomplete, so this is an underrun rather than the end of a track. Without a current
+            // track the next one is requested.
+            if (!Player.bEndOfFileReached && CurrentTrack != null && !CurrentTrack.bDownloadCompleted)
             {
                 // This indicates that the download server is way slower than the playback and our buffer has underrun
                 // Tell user and just continue buffering till we're ready to play again
@@ -242,7 +243,8 @@ namespace lastfmcore
             // Only bother with events of the track that is currently playing
             // We don't care if the track it tells us about is earlier or later in the progression
             // of tracks for sanity's sake
-            if (!(e.DownloadTrack.ArtistName == CurrentTrack.ArtistName || e.DownloadTrack.TrackName == CurrentTrack.TrackName)) return;
+            CRadioTrackData Current = CurrentTrack;
+            if (Current == null || !(e.DownloadTrack.ArtistName == Current.ArtistName && e.DownloadTrack.TrackName == Current.TrackName)) return;
            
             // Start playback when buffered down enough
             if (e.iFileSize >= iLastBufferSize + (iBufferingThreshold) && !Player.bIsPlaying)
@@ -390,6 +392,9 @@ namespace lastfmcore
 			
         public void Dispose()
         {
+            RadioTimer.Dispose();
+            Player.OnPlaybackEnded -= Player_OnPlaybackEnded;
+            Player.Stop();
             RadioServer.OnBuffering -= RadioServer_OnBuffering;
             RadioServer.OnFailure -= RadioServer_OnFailure;
             RadioServer.OnFinish -= RadioServer_OnFinish;

@@ -204,7 +204,7 @@ namespace lastfmcore
                             // Integer percentage of the announced length. For example, 1,048,576
                             // of 4,194,304 bytes gives 25. Integer division can stop below 100,
                             // which is why a final 100% event is sent after the loop.
-                            iProgress = ((iDownloadedBytes * 100) / (int)oResponse.ContentLength);
+                            iProgress = (int)((iDownloadedBytes * 100L) / oResponse.ContentLength);
 
                             #region Event triggering
                             if (OnBuffering != null)
@@ -212,7 +212,8 @@ namespace lastfmcore
                                 oPassedTime = DateTime.Now.Subtract(oStartTime);
                                 // Average rate since the request started, not per chunk. For
                                 // example, 524,288 bytes after 4 seconds gives 128 KB/s.
-                                iDownloadRateKBPerSecond = (int)(iDownloadedBytes / oPassedTime.TotalSeconds / 1024);
+                                if (oPassedTime.TotalSeconds > 0)
+                                    iDownloadRateKBPerSecond = (int)(iDownloadedBytes / oPassedTime.TotalSeconds / 1024);
                                 //If the thread got canceled, the event won't fire
                                 if (!bCancel)
                                 {
@@ -312,6 +313,8 @@ namespace lastfmcore
         #region private methods
         private void ClearFile(ref FileStream output)
         {
+            // Cleared before the limit is read, so a limit set meanwhile is blanked next time.
+            bLowerBufferBoundChanged = false;
             try
             {
                 if (output != null && File.Exists(RadioTrack.sLocalFilename))
@@ -320,7 +323,7 @@ namespace lastfmcore
                     {
                         // Zero bytes covering the span from the last blanked position up to the
                         // new limit. A limit below the current position makes the length negative;
-                        // that exception is swallowed and the flag is still cleared.
+                        // that exception is swallowed.
                         Byte[] bClearByte = new Byte[iLowerBufferLimit - iLowerBufferPosition];
                         // The write position is saved and restored so the next downloaded chunk is
                         // still appended at the end of the file.
@@ -342,7 +345,6 @@ namespace lastfmcore
                 //Don't inform anyone, it's not so important about clearing up an empty space
             }
 #pragma warning restore
-            bLowerBufferBoundChanged = false;
         }
         #endregion
 

@@ -360,7 +360,7 @@ namespace lastfmcore
 
         private void DownloadThread_OnFinish(object sender, FinishEventArgs e)
         {
-            RadioTracks[iCurrentTrack].bDownloadCompleted = true;
+            e.TrackData.bDownloadCompleted = true;
 
             if (OnFinish != null)
             {

@@ -279,6 +279,8 @@ namespace lastfmcore
 				gOffScreen.Dispose();
 				gOffScreen = null;
 			}
+			if (BoldFont != null) BoldFont.Dispose();
+			if (SmallFont != null) SmallFont.Dispose();
 			base.Dispose(disposing);
 			if (disposing)
 				GC.SuppressFinalize(this);

@@ -463,9 +463,7 @@ namespace lastfmcore
             Parameters.Add(CTools.GetUnixTime().ToString());
             // The hash is the MD5 of the password followed by the same Unix-time text sent as the
             // second parameter, e.g. password "x" at time 1200000000 hashes "x1200000000".
-            // GetUnixTime is read twice, so the two values must come from the same second for the
-            // server to match them.
-            Parameters.Add(CTools.CalculateMD5(sPassword + CTools.GetUnixTime().ToString()));
+            Parameters.Add(CTools.CalculateMD5(sPassword + Parameters[1]));
             Parameters.Add(TagEntry.sArtist);
             Parameters.Add(TagEntry.sTrack);
 
@@ -491,7 +489,7 @@ namespace lastfmcore
             // Parameter order is fixed: user, time, MD5 of password plus time, artist, then the
             // track for track tags only. The server reads the parameters by position.
             Parameters.Add(CTools.GetUnixTime().ToString());
-            Parameters.Add(CTools.CalculateMD5(sPassword + CTools.GetUnixTime().ToString()));
+            Parameters.Add(CTools.CalculateMD5(sPassword + Parameters[1]));
             Parameters.Add(TagEntry.sArtist);
             // Artist tags omit the track parameter, so tagArtist gets one parameter fewer than
             // tagTrack before the tag array.

@@ -104,39 +104,51 @@ namespace lastfmcore
                 while (true)
                 {
                     tc = tl.AcceptTcpClient();
-                    ns = tc.GetStream();
-
-                    int n = 0;
-                    n = ns.Read(buffer, 0, buffer.Length);
-
-                    string sReceived = "";
-
-                    while (n > 0)
+                    // A connection that fails or a subscriber that throws loses that message only;
+                    // the loop goes on accepting.
+                    try
                     {
-                        // Decoding each chunk separately can split a multi-byte UTF-8 character
-                        // that crosses a 1024-byte read boundary.
-                        sReceived += System.Text.Encoding.UTF8.GetString(buffer, 0, n);
+                        ns = tc.GetStream();
+
+                        int n = 0;
                         n = ns.Read(buffer, 0, buffer.Length);
+
+                        string sReceived = "";
+
+                        while (n > 0)
+                        {
+                            // Decoding each chunk separately can split a multi-byte UTF-8 character
+                            // that crosses a 1024-byte read boundary.
+                            sReceived += System.Text.Encoding.UTF8.GetString(buffer, 0, n);
+                            n = ns.Read(buffer, 0, buffer.Length);
+                        }
+
+                        ns.Close();
+
+                        // Handshake: "TEST" is answered with "TEST OK" to the peer, and receiving
+                        // "TEST OK" sets the flag read by TestConnection. Both strings are still
+                        // passed on to OnReceive.
+                        if (sReceived == "TEST")
+                            SendData(this.CurrentAppRole, "TEST OK");
+
+                        if (sReceived == "TEST OK")
+                            bTestSuccessful = true;
+
+                        if (this.OnReceive != null)
+                        {
+                            // this delay is to be sure that the sender already called "close" on his socket
+                            if (DateTime.Now.Subtract(Last).Seconds < 2)
+                                System.Threading.Thread.Sleep(1000);
+
+                            OnReceive(this, sReceived);
+                        }
                     }
-
-                    ns.Close();
-
-                    // Handshake: "TEST" is answered with "TEST OK" to the peer, and receiving
-                    // "TEST OK" sets the flag read by TestConnection. Both strings are still
-                    // passed on to OnReceive.
-                    if (sReceived == "TEST")
-                        SendData(this.CurrentAppRole, "TEST OK");
-
-                    if (sReceived == "TEST OK")
-                        bTestSuccessful = true;
-
-                    if (this.OnReceive != null)
+                    catch (Exception E)
                     {
-                        // this delay is to be sure that the sender already called "close" on his socket
-                        if (DateTime.Now.Subtract(Last).Seconds < 2)
-                            System.Threading.Thread.Sleep(1000);
-
-                        OnReceive(this, sReceived);
+                        if (E is System.Threading.ThreadAbortException)
+                            throw;
+                        tc.Close();
+                        Log("[SERVER] " + this.CurrentAppRole.ToString() + " exception: " + E.Message, true, E);
                     }
                 }
             }

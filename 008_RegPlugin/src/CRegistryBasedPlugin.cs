@@ -81,8 +81,9 @@ namespace RegPlugin
                 // A new track is the title changing, or playback sitting at its start: elapsed of
                 // 0 or 1 s normally, or at most 1 s left when the player reports time in reverse.
                 // Because && binds tighter than ||, the iElapsed check applies only to the restart
-                // tests, not to the title test.
-                if (LastTrack.TrackName != CurTrack.TrackName || ((!bWrongWmpTimeMode && CurTrack.TrackLength - iTotalElapsed >= (CurTrack.TrackLength - 1)) || (bWrongWmpTimeMode && CurTrack.TrackLength - iTotalElapsed <= 1)) && CurTrack.iElapsed > 0)
+                // tests, not to the title test. It reads the seconds counted so far, which the
+                // previous tick holds: a restart is a track that had played going back to its start.
+                if (LastTrack.TrackName != CurTrack.TrackName || ((!bWrongWmpTimeMode && CurTrack.TrackLength - iTotalElapsed >= (CurTrack.TrackLength - 1)) || (bWrongWmpTimeMode && CurTrack.TrackLength - iTotalElapsed <= 1)) && LastTrack.iElapsed > 0)
                 {
                     CurTrack.iElapsed = 0;
                     // iElapsed was just zeroed and CurrentTrack is CurTrack, so this stamps the

@@ -2,11 +2,15 @@
 // A small HTTP/1.1 server on a TcpListener: the clients reach it as their HTTP proxy, so the
 // request line carries an absolute URI ("POST http://host/path?query HTTP/1.1"), which Mono's
 // HttpListener refuses. Plain origin-form requests ("GET /2.0/?... " with a Host header) work too.
+// A CONNECT opens a tunnel for HTTPS: the server answers inside it as the host, with its certificate.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -20,6 +24,10 @@ namespace LastfmService
         public string sHost = "";
         public string sPath = "/";
         public string sQuery = "";
+        /// <summary>
+        /// True for a request that came through an HTTPS tunnel.
+        /// </summary>
+        public bool bSecure;
         public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public byte[] Body = new byte[0];
 
@@ -105,6 +113,10 @@ namespace LastfmService
         private const int iMaxHeaderBytes = 65536;
         private TcpListener Listener;
         private Func<CHttpRequest, CHttpResponse> Handler;
+        /// <summary>
+        /// The certificate for HTTPS tunnels; without it a CONNECT goes to the handler.
+        /// </summary>
+        public X509Certificate2 Certificate;
 
         public CHttpServer(int iPort, Func<CHttpRequest, CHttpResponse> RequestHandler)
         {
@@ -137,11 +149,25 @@ namespace LastfmService
             {
                 Client.ReceiveTimeout = 30000;
                 Client.SendTimeout = 60000;
-                NetworkStream Network = Client.GetStream();
+                Stream Network = Client.GetStream();
                 BufferedStream Input = new BufferedStream(Network);
                 CHttpRequest Request = ReadRequest(Input, Network);
                 if (Request == null)
                     return;
+                if (Request.sMethod == "CONNECT" && Certificate != null)
+                {
+                    // the client sends nothing more until it has this answer
+                    byte[] Established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                    Network.Write(Established, 0, Established.Length);
+                    SslStream Secure = new SslStream(Network);
+                    Secure.AuthenticateAsServer(Certificate, false, SslProtocols.Tls12, false);
+                    Network = Secure;
+                    Input = new BufferedStream(Secure);
+                    Request = ReadRequest(Input, Network);
+                    if (Request == null)
+                        return;
+                    Request.bSecure = true;
+                }
 
                 CHttpResponse Response;
                 try

@@ -3,9 +3,13 @@
 // Listens on 127.0.0.1:PORT; the clients use it as their HTTP proxy (http_proxy). The data file
 // is data.xml beside the program; the store file (default store.xml in the current folder) is
 // read at start and written after every change.
+// The 2.0 API is also served over HTTPS: the build makes a certificate for ws.audioscrobbler.com
+// (LastfmService.pfx) signed by a CA of its own, which the start adds to this user's Mono trust
+// (the CA's key is not kept).
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 
 namespace LastfmService
 {
@@ -47,6 +51,18 @@ namespace LastfmService
             Program.Media = new CMedia(Program.Library);
 
             CHttpServer Server = new CHttpServer(iPort, Program.Handle);
+            try
+            {
+                string sTrust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+                Directory.CreateDirectory(sTrust);
+                foreach (string sFile in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "trust")))
+                    File.Copy(sFile, Path.Combine(sTrust, Path.GetFileName(sFile)), true);
+                Server.Certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LastfmService.pfx"), "");
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("no HTTPS: " + ex.Message);
+            }
             Server.Start();
             Console.WriteLine("listening on 127.0.0.1:" + iPort);
             Console.Out.Flush();
@@ -72,7 +88,7 @@ namespace LastfmService
                 return CHttpResponse.Text(405, "text/plain; charset=utf-8", "CONNECT is not supported\n");
 
             if (bWs && (sPath == "/2.0/" || sPath == "/2.0"))
-                return WebService.Handle(Request.GetParameters());
+                return WebService.Handle(Request.GetParameters(), Request.bSecure && Request.sMethod == "POST");
             if (bWs && sPath == "/1.0/rw/xmlrpc.php")
             {
                 if (Request.sMethod != "POST")

@@ -47,6 +47,8 @@ namespace LastfmService
                 if (User == null || CLibrary.Md5(User.sPasswordMd5 + sTime) != sToken.ToLowerInvariant())
                     return CHttpResponse.Plain("BADAUTH\n");
 
+                // a new handshake ends the user's earlier sessions
+                Library.Store.Sessions.RemoveAll(Old => Old.sUser == User.sName);
                 CSession Session = new CSession();
                 Session.sId = CLibrary.Md5(Guid.NewGuid().ToString());
                 Session.sUser = User.sName;

@@ -31,6 +31,7 @@ namespace LastfmService
             public DHandler Handler;
             public bool bSigned;
             public bool bSession;
+            public bool bSecurePost;
         }
 
         private class CCall
@@ -69,6 +70,8 @@ namespace LastfmService
             Radio = new CRadioStations(Library);
 
             Add("auth.getMobileSession", AuthGetMobileSession, true, false);
+            // the password's token travels only encrypted, in the body
+            Methods["auth.getMobileSession"].bSecurePost = true;
             Add("radio.tune", RadioTune, true, true);
             Add("radio.getPlaylist", RadioGetPlaylist, true, true);
             Add("user.getShouts", UserGetShouts, false, false);
@@ -150,7 +153,7 @@ namespace LastfmService
             return CLibrary.Md5("mobilesession\n" + User.sName.ToLowerInvariant() + "\n" + CAPIKeys.sSecret);
         }
 
-        public CHttpResponse Handle(Dictionary<string, string> Parameters)
+        public CHttpResponse Handle(Dictionary<string, string> Parameters, bool bSecurePost)
         {
             try
             {
@@ -161,6 +164,8 @@ namespace LastfmService
                 CMethod Method;
                 if (!Parameters.TryGetValue("method", out sMethod) || !Methods.TryGetValue(sMethod, out Method))
                     throw new CApiError(3, "Invalid Method - No method with that name in this package");
+                if (Method.bSecurePost && !bSecurePost)
+                    throw new CApiError(6, "Invalid parameters - " + sMethod + " must be sent as a POST over HTTPS");
                 string sSignature;
                 if (Parameters.TryGetValue("api_sig", out sSignature))
                 {

@@ -167,7 +167,7 @@ namespace last.fm_Mobile
 							if (this.OnBuffering != null) 
 							{
 								tsDif=DateTime.Now.Subtract(dStart);
-								iKBPerSecond=(int) (iTotalRead/tsDif.TotalSeconds / (double)1024) ;
+								if (tsDif.TotalSeconds > 0) iKBPerSecond=(int) (iTotalRead/tsDif.TotalSeconds / (double)1024) ;
 								if (!this.bCancel) this.OnBuffering(this, new BufferingEventArgs(iPercent, iTotalRead / 1024, iKBPerSecond, this.RadioTrack) );
 								iLastPercent=iPercent;
 							}
@@ -208,7 +208,7 @@ namespace last.fm_Mobile
 	public class CRadioServer
 	{
 		public ArrayList RadioTracks = new ArrayList();
-		private int iCurrentTrack;
+		private int iCurrentTrack=-1;
 		private string sSession="";
 		private string sBaseURL="";
 		private string sBasePath="";
@@ -464,7 +464,7 @@ namespace last.fm_Mobile
 			iDownloadFailures++;
 			bIsDownloading=false;
 			
-			if (iDownloadFailures < 1)
+			if (iDownloadFailures < 5)
 			{
 				if (bIsRunning) 
 				{
@@ -481,7 +481,7 @@ namespace last.fm_Mobile
 
 		private void DownloadThread_OnFinish(object sender, FinishEventArgs e)
 		{
-			((CRadioTrackData)RadioTracks[iCurrentTrack]).bDownloadCompleted=true;
+			e.TrackData.bDownloadCompleted=true;
 			if (this.OnFinish != null) this.OnFinish(sender, e);
 			this.RaiseProgressEvent("Track by " + ((CRadioTrackData)e.TrackData).ArtistName + " buffered."  , EventTypes.Info);
 			bIsDownloading=false;
@@ -618,7 +618,7 @@ namespace last.fm_Mobile
 			{
 				string sRequest;
 				sRequest="http://" + sBaseURL + sBasePath;
-				sRequest+="/adjust.php?session="+ sSession +"&url=" + sURI + "&lang=en";
+				sRequest+="/adjust.php?session="+ sSession +"&url=" + System.Web.HttpUtility.UrlEncode(sURI) + "&lang=en";
 				string sResponse = Send(sRequest);
 				ParseAdjustResponse(sResponse);
 			}
@@ -682,7 +682,7 @@ namespace last.fm_Mobile
 			this.sBasePath="";
 			this.sFriendlyName="";
 
-			iCurrentTrack=0;
+			iCurrentTrack=-1;
 			iDownloadFailures=0;
 		}
 

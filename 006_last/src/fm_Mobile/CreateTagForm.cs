@@ -51,7 +51,7 @@ namespace last.fm_Mobile
             // Index 0 is "Add an artist tag". Any other index, including -1, gives a track tag.
             if (cbxTagType.SelectedIndex == 0) TagEntry.TagStyle = lastfmcore.CTagEntry.ETagStyle.tsArtistTag; else TagEntry.TagStyle = lastfmcore.CTagEntry.ETagStyle.tsTrackTag;
             // An empty box still closes with OK and adds no tags.
-            if (txtTags.Text.Length > 0)
+            if (txtTags.Text.Trim().Length > 0)
             {
                 if (txtTags.Text.IndexOf(",") == -1)
                 {

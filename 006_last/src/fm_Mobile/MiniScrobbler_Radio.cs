@@ -189,10 +189,9 @@ namespace last.fm_Mobile
 
         private void RadioServer_OnBuffering(object sender, BufferingEventArgs e)
         {
-            // Only notices for the track now playing are passed on. A match on either the artist
-            // or the title is enough, so a queued track that shares one of them with the current
-            // track also gets through.
-            if (e.DownloadTrack.ArtistName == CurrentTrack.ArtistName ||
+            // Only notices for the track now playing are passed on: both the artist and the title
+            // must match.
+            if (e.DownloadTrack.ArtistName == CurrentTrack.ArtistName &&
                 e.DownloadTrack.TrackName == CurrentTrack.TrackName)
             {
                 if (BufferingProgress != null)

@@ -1668,9 +1668,10 @@ namespace last.fm_Mobile__Smartphone_
 			if (cbxRecentStations.SelectedItem != null)
 			{
 				CRadioHistoryEntry he = (CRadioHistoryEntry)cbxRecentStations.SelectedItem;
+				// The type comes first: changing it clears the second parameter.
+				cbxRadioStationType.SelectedIndex = (int)he.RadioType;
 				txtRadioParam1.Text = he.sParam1;
 				txtRadioParam2.Text = he.sParam2;
-				cbxRadioStationType.SelectedIndex = (int)he.RadioType;
 				ChangeView(Views.viewRadio);
 			}
 		}
