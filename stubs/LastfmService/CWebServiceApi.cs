@@ -69,9 +69,8 @@ namespace LastfmService
             Library = SharedLibrary;
             Radio = new CRadioStations(Library);
 
-            Add("auth.getMobileSession", AuthGetMobileSession, true, false);
             // the password's token travels only encrypted, in the body
-            Methods["auth.getMobileSession"].bSecurePost = true;
+            Add("auth.getMobileSession", AuthGetMobileSession, true, false, true);
             Add("radio.tune", RadioTune, true, true);
             Add("radio.getPlaylist", RadioGetPlaylist, true, true);
             Add("user.getShouts", UserGetShouts, false, false);
@@ -98,12 +97,13 @@ namespace LastfmService
             Add("tasteometer.compare", TasteometerCompare, false, false);
         }
 
-        private void Add(string sName, DHandler Handler, bool bSigned, bool bSession)
+        private void Add(string sName, DHandler Handler, bool bSigned, bool bSession, bool bSecurePost = false)
         {
             CMethod Method = new CMethod();
             Method.Handler = Handler;
             Method.bSigned = bSigned;
             Method.bSession = bSession;
+            Method.bSecurePost = bSecurePost;
             Methods[sName] = Method;
         }
 
