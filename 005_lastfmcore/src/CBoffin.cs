@@ -282,9 +282,7 @@ namespace lastfmcore
                 {
                     if (lstEntries[i].sTagName.ToLower().Trim() == sTagName.ToLower().Trim())
                     {
-                        // Integer division by the total tag count truncates: a count of 50 across
-                        // 100 tag nodes adds 0.
-                        lstEntries[i].iCount += iCount / TagNodeList.Count;
+                        lstEntries[i].dCount += (double)iCount / TagNodeList.Count;
                         bFound = true;
                         break;
                     }
@@ -294,7 +292,7 @@ namespace lastfmcore
                 {
                     CBoffinTagCloudEntry Entry = new CBoffinTagCloudEntry();
                     Entry.sTagName = sTagName;
-                    Entry.iCount = iCount / TagNodeList.Count;
+                    Entry.dCount = (double)iCount / TagNodeList.Count;
                     lstEntries.Add(Entry);
                 }
             }
@@ -319,6 +317,6 @@ namespace lastfmcore
     public class CBoffinTagCloudEntry
     {
         public string sTagName = "";
-        public int iCount = 0;
+        public double dCount = 0;
     }
 }

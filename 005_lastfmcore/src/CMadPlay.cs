@@ -177,16 +177,17 @@ namespace lastfmcore
                   }
                   catch { }
 
-                  // Gives the player 1.5 s to close after the window request. A result other than
-                  // 0 (signalled) forces termination.
-                  uint iExitCode = CWin32.WaitForSingleObject(new IntPtr(m_Process.Id), 1500);
-                  if (iExitCode != 0)
+                  // Gives the player 1.5 s to close after the window request. A player still
+                  // running then is terminated.
+                  if (!m_Process.WaitForExit(1500))
                   {
-                      int iResult = CWin32.TerminateProcess(new IntPtr(m_Process.Id), IntPtr.Zero);
-                      if (iResult == 0)
+                      try
                       {
-                          int iError = Marshal.GetLastWin32Error();
-                          CLogFile.Add(new CLogFileEntry("TerminateProcess() failed with Win32Error: " + iError.ToString(), EEventType.Error));
+                          m_Process.Kill();
+                      }
+                      catch (Exception ex)
+                      {
+                          CLogFile.Add(new CLogFileEntry("Terminating the player failed: " + ex.Message, EEventType.Error));
                       }
                   }
                   ResetProcess();

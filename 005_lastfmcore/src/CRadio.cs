@@ -24,6 +24,8 @@ namespace lastfmcore
         private int m_iElapsedTime = 0;     // Amount of time song has been playing for
         private DateTime m_StartTime = DateTime.MinValue;
         private System.Threading.Timer RadioTimer;
+        private object oTimerLock = new object();
+        private bool bTimerEnabled = false;
         /// <summary>
         /// Default value. GenerateRadio replaces it with the caller's threshold.
         /// </summary>
@@ -96,6 +98,7 @@ namespace lastfmcore
 
         private void DisableTimer()
         {
+            lock (oTimerLock) bTimerEnabled = false;
             try
             {
                 RadioTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -108,6 +111,7 @@ namespace lastfmcore
 
         private void EnableTimer()
         {
+            lock (oTimerLock) bTimerEnabled = true;
             try
             {
                 // Fires immediately, then once a second. Each tick adds one second to the elapsed
@@ -167,17 +171,24 @@ namespace lastfmcore
             {
                 UpdateDataForTrackProgress();
 
-                m_iElapsedTime++;
+                // A tick still running when the timer is stopped finishes before the counter is
+                // reset, and one that starts after that leaves the counter alone.
+                lock (oTimerLock)
+                {
+                    if (!bTimerEnabled) return;
 
-                // Raises the download size cap 12 units per elapsed second, keeping about 20
-                // seconds of headroom ahead of playback. For example, at 10 seconds the cap is 250
-                // + (30 × 12) = 610.
-                RadioServer.SetMaxSavedFileSize(250 + ((m_iElapsedTime + 20) * 12));
+                    m_iElapsedTime++;
 
-                // Every fifth second, passes ClearFile an offset of 12 × 1024 per second, lagging
-                // five seconds behind playback. At 5 seconds this is 0, and at 10 seconds it is
-                // 61440.
-                if (m_iElapsedTime % 5 == 0) RadioServer.ClearFile((m_iElapsedTime - 5) * 12288);
+                    // Raises the download size cap 12 units per elapsed second, keeping about 20
+                    // seconds of headroom ahead of playback. For example, at 10 seconds the cap is
+                    // 250 + (30 × 12) = 610.
+                    RadioServer.SetMaxSavedFileSize(250 + ((m_iElapsedTime + 20) * 12));
+
+                    // Every fifth second, passes ClearFile an offset of 12 × 1024 per second,
+                    // lagging five seconds behind playback. At 5 seconds this is 0, and at 10
+                    // seconds it is 61440.
+                    if (m_iElapsedTime % 5 == 0) RadioServer.ClearFile((m_iElapsedTime - 5) * 12288);
+                }
             }
             catch (Exception ex) { CLogFile.Add(new CLogFileEntry("Failed to notify UI of progress.", EEventType.Error, EVerbosity.Default, ex)); }
         }

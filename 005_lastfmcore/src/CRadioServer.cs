@@ -303,6 +303,11 @@ namespace lastfmcore
                     catch
                     {
                     }
+                // Waits for the old thread to end, so it cannot report on the track handed to the
+                // next one. A download thread that fails and goes on to the next track ends by
+                // itself.
+                if (this.threadcontroller != Thread.CurrentThread)
+                    this.threadcontroller.Join();
 
                 // Clears the cancel request set by NextTrack, so the next DownloadFile run does
                 // not stop at once.

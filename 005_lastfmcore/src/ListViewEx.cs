@@ -299,7 +299,8 @@ namespace lastfmcore
 		{
 			try
 			{
-				gOffScreen.FillRectangle(new SolidBrush(this.BackColor), new Rectangle(0, 0, this.Width, this.Height));
+				using (SolidBrush BackBrush = new SolidBrush(this.BackColor))
+					gOffScreen.FillRectangle(BackBrush, new Rectangle(0, 0, this.Width, this.Height));
 
 				Color TextColor;
 				int iY_pos = 0;
@@ -338,7 +339,8 @@ namespace lastfmcore
 						// highlight fill.
 						if (i == SelectedIndex && m_bShowSelection && !m_bUseAlternateSelection)
 						{
-							gOffScreen.FillRectangle(new SolidBrush(SystemColors.Highlight), 0, iY_pos, this.ClientSize.Width - (this.VScrollBar.Visible ? this.VScrollBar.Width : 2), this.ItemHeight);
+							using (SolidBrush HighlightBrush = new SolidBrush(SystemColors.Highlight))
+								gOffScreen.FillRectangle(HighlightBrush, 0, iY_pos, this.ClientSize.Width - (this.VScrollBar.Visible ? this.VScrollBar.Width : 2), this.ItemHeight);
 							TextColor = CalcTextColor(SystemColors.Highlight);
 						}
 						else
@@ -347,21 +349,25 @@ namespace lastfmcore
 						}
 						if (m_bDisplaySeparator && i != VScrollBar.Value + DrawCount - 1)
 						{
-							gOffScreen.DrawLine(new Pen(Color.Gray), 1, iY_pos + this.ItemHeight, this.ClientSize.Width - (this.VScrollBar.Visible ? this.VScrollBar.Width : 2), iY_pos + this.ItemHeight);
+							using (Pen SeparatorPen = new Pen(Color.Gray))
+								gOffScreen.DrawLine(SeparatorPen, 1, iY_pos + this.ItemHeight, this.ClientSize.Width - (this.VScrollBar.Visible ? this.VScrollBar.Width : 2), iY_pos + this.ItemHeight);
 						}
 						if (m_bUseAlternateSelection && m_bShowSelection && i == SelectedIndex)
 						{
-							gOffScreen.DrawString(lvItem.Text, BoldFont, new SolidBrush(TextColor), m_iTextXPosition, iY_pos + m_iTextMargin);
+							using (SolidBrush TextBrush = new SolidBrush(TextColor))
+								gOffScreen.DrawString(lvItem.Text, BoldFont, TextBrush, m_iTextXPosition, iY_pos + m_iTextMargin);
 						}
 						else
 						{
-							gOffScreen.DrawString(lvItem.Text, SmallFont, new SolidBrush(TextColor), m_iTextXPosition, iY_pos + m_iTextMargin);
+							using (SolidBrush TextBrush = new SolidBrush(TextColor))
+								gOffScreen.DrawString(lvItem.Text, SmallFont, TextBrush, m_iTextXPosition, iY_pos + m_iTextMargin);
 						}
 						// SubItems[0] holds the item's own text, so each item needs LinesPerItem-1
 						// more sub-items. With fewer, this throws and the whole frame is skipped.
 						for (int j = 1; j <= m_iLinesPerItem - 1; j++)
 						{
-							gOffScreen.DrawString(lvItem.SubItems[j].Text, SmallFont, new SolidBrush(TextColor), m_iTextXPosition, iY_pos + (m_iFontHeight * j) + m_iTextMargin);
+							using (SolidBrush TextBrush = new SolidBrush(TextColor))
+								gOffScreen.DrawString(lvItem.SubItems[j].Text, SmallFont, TextBrush, m_iTextXPosition, iY_pos + (m_iFontHeight * j) + m_iTextMargin);
 						}
 						if (lvItem.ImageIndex > -1)
 						{
@@ -388,6 +394,7 @@ namespace lastfmcore
 								this.Images[lvItem.ImageIndex].Height,
 								GraphicsUnit.Pixel,
 								w);
+							w.Dispose();
 							
 
 							// The hook runs only for rows with an image, and it gets a one-based

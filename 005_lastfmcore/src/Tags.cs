@@ -406,17 +406,29 @@ namespace lastfmcore
             Byte[] bXML = Encoder.GetBytes(sXml);
 
             Stream RequestStream = HTTPRequest.GetRequestStream();
-            RequestStream.Write(bXML, 0, bXML.Length);
-            RequestStream.Close();
+            try
+            {
+                RequestStream.Write(bXML, 0, bXML.Length);
+            }
+            finally
+            {
+                RequestStream.Close();
+            }
             
             WebResponse Response = HTTPRequest.GetResponse();
             Stream ResponseStream = Response.GetResponseStream();
             StreamReader ResponseReader = new StreamReader(ResponseStream);
-            string sResult = ResponseReader.ReadToEnd();
-
-            ResponseReader.Close();
-            ResponseStream.Close();
-            Response.Close();
+            string sResult;
+            try
+            {
+                sResult = ResponseReader.ReadToEnd();
+            }
+            finally
+            {
+                ResponseReader.Close();
+                ResponseStream.Close();
+                Response.Close();
+            }
 
             ResponseReader = null;
             ResponseStream = null; 

@@ -137,7 +137,7 @@ namespace lastfmcore
                         if (this.OnReceive != null)
                         {
                             // this delay is to be sure that the sender already called "close" on his socket
-                            if (DateTime.Now.Subtract(Last).Seconds < 2)
+                            if (DateTime.Now.Subtract(Last).TotalSeconds < 2)
                                 System.Threading.Thread.Sleep(1000);
 
                             OnReceive(this, sReceived);

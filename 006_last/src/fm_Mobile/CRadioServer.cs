@@ -447,6 +447,9 @@ namespace last.fm_Mobile
 				try 
 				{this.threadcontroller.Abort();}
 				catch{};
+				// the old thread ends before the download object is handed to the next one;
+				// a download thread that fails and goes on to the next track ends by itself
+				if (this.threadcontroller != Thread.CurrentThread) this.threadcontroller.Join();
 				this.DownloadThread.bCancel=false;
 				this.bIsDownloading=false;
 			}
