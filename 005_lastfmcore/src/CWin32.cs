@@ -53,9 +53,6 @@ namespace lastfmcore
 		public static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
 
 		[DllImport("coredll.dll", SetLastError = true)]
-		public static extern int TerminateProcess(IntPtr hProcess, IntPtr uExitCode);
-
-		[DllImport("coredll.dll", SetLastError = true)]
 		public static extern bool PostThreadMessage(int idThread, int Msg, IntPtr wParam, IntPtr lParam);
 
 		[DllImport("coredll.dll", SetLastError = true)]

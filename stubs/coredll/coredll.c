@@ -11,7 +11,7 @@
  *   under /tmp is held while a thread of this process owns the mutex.
  * - Thread message queues keyed by managed thread id; GetMessage pumps Windows Forms
  *   (Application.DoEvents through Mono's embedding API) while it waits.
- * - WaitForSingleObject/TerminateProcess on process ids.
+ * - WaitForSingleObject on those mutexes.
  * - FindWindow/ShowWindow/SetForegroundWindow on the X display.
  * - The platform type from the environment variable COREDLL_PLATFORM ("PocketPC" when unset).
  * - Free disk space, and plain answers for LoadIcon/GetModuleHandle/Shell_NotifyIcon.
@@ -24,7 +24,6 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <pthread.h>
-#include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -44,7 +43,6 @@
 #define WAIT_FAILED 0xFFFFFFFFu
 #define INFINITE 0xFFFFFFFFu
 
-#define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_NOT_ENOUGH_MEMORY 8
 #define ERROR_NOT_SUPPORTED 50
@@ -59,8 +57,8 @@
 #define SW_SHOWMINNOACTIVE 7
 #define SW_FORCEMINIMIZE 11
 
-/* Mutex handles are MUTEX_HANDLE_BASE + index into the handle table: far above any process id
- * (Linux pids stay below 0x400000), so WaitForSingleObject can tell the two apart. */
+/* Mutex handles are MUTEX_HANDLE_BASE + index into the handle table, so no small number or
+ * null passes for one. */
 #define MUTEX_HANDLE_BASE 0x40000000u
 #define MUTEX_FILE_PREFIX "/tmp/coredll-mutex-"
 
@@ -195,11 +193,6 @@ static struct mutex_object *mutex_from_handle(uintptr_t handle)
 	if (handle < MUTEX_HANDLE_BASE || handle - MUTEX_HANDLE_BASE >= mutex_handle_count)
 		return NULL;
 	return mutex_handles[handle - MUTEX_HANDLE_BASE];
-}
-
-static int is_mutex_handle_range(uintptr_t handle)
-{
-	return handle >= MUTEX_HANDLE_BASE;
 }
 
 /* Takes the cross-process file lock; 1 when taken, 0 on timeout or error. Called without
@@ -352,71 +345,11 @@ int CloseHandle(void *handle)
 	return closed;
 }
 
-/* ---------------------------------------------------------------- processes */
-
-/* True once the process has exited: it is gone, or it is a zombie not yet reaped. */
-static int process_has_exited(pid_t pid)
-{
-	char path[64], text[512];
-	FILE *f;
-	size_t n;
-	char *end;
-
-	if (kill(pid, 0) != 0 && errno == ESRCH)
-		return 1;
-	snprintf(path, sizeof path, "/proc/%d/stat", (int)pid);
-	f = fopen(path, "r");
-	if (!f)
-		return 1;
-	n = fread(text, 1, sizeof text - 1, f);
-	fclose(f);
-	text[n] = '\0';
-	end = strrchr(text, ')'); /* "pid (name) state ..."; the name may hold ')' itself */
-	return end && end[1] == ' ' && (end[2] == 'Z' || end[2] == 'X');
-}
-
-static uint32_t wait_for_process(pid_t pid, uint32_t timeout)
-{
-	uint64_t deadline = now_ms() + (timeout == INFINITE ? 0 : timeout);
-	for (;;) {
-		uint64_t now;
-		if (process_has_exited(pid))
-			return WAIT_OBJECT_0;
-		now = now_ms();
-		if (timeout != INFINITE && now >= deadline)
-			return WAIT_TIMEOUT;
-		sleep_ms(timeout != INFINITE && deadline - now < 10 ? (unsigned)(deadline - now) : 10);
-	}
-}
-
-/* A mutex handle, or else a process id. */
+/* A mutex handle; anything else fails with ERROR_INVALID_HANDLE. */
 uint32_t WaitForSingleObject(void *handle, uint32_t milliseconds)
 {
-	uintptr_t h = (uintptr_t)handle;
 	pthread_once(&mutex_once, init_mutexes);
-	if (is_mutex_handle_range(h))
-		return wait_for_mutex(h, milliseconds);
-	if (h == 0) {
-		errno = ERROR_INVALID_HANDLE;
-		return WAIT_FAILED;
-	}
-	return wait_for_process((pid_t)h, milliseconds);
-}
-
-/* The handle is a process id; the exit code cannot be chosen for a killed process. */
-int TerminateProcess(void *process, void *exit_code)
-{
-	intptr_t pid = (intptr_t)process;
-	(void)exit_code;
-	if (pid <= 0 || is_mutex_handle_range((uintptr_t)pid)) {
-		errno = ERROR_INVALID_HANDLE;
-		return 0;
-	}
-	if (kill((pid_t)pid, SIGKILL) != 0) {
-		errno = errno == EPERM ? ERROR_ACCESS_DENIED : ERROR_INVALID_HANDLE;
-		return 0;
-	}
-	return 1;
+	return wait_for_mutex((uintptr_t)handle, milliseconds);
 }
 
 /* ---------------------------------------------------------------- Mono embedding API */
