@@ -99,8 +99,7 @@ namespace lastfmcore
 
 				ResponseStream = WebResp.GetResponseStream();
 				Reader = new StreamReader(ResponseStream);
-				string sResult = Reader.ReadToEnd();
-				sServerResponse = sResult;
+				sServerResponse = Reader.ReadToEnd();
 
 				r = true;
 			}

@@ -145,12 +145,12 @@ namespace lastfmcore
 
                 CWebServices wsLastfm = new CWebServices();
                 IList<CTag> lstTags = wsLastfm.GetArtistTags(sCurrentArtist);
-                lock (oThreadLock2)
+                lock (oTagsLock)
                     ArtistTags.Add(sCurrentArtist, lstTags);
             }
             catch (Exception E)
             {
-                lock (oThreadLock1)
+                lock (oErrorCountLock)
                 {
                     iErrorCount++;
                     if (iErrorCount > iMaxErrors)
@@ -163,7 +163,7 @@ namespace lastfmcore
             finally
             {
                 // this finally block must not throw exceptions!
-                lock (oThreadLock2)
+                lock (oTagsLock)
                 {
                     iRunningThreads--;
                     if (iRunningThreads < 1)
@@ -219,8 +219,8 @@ namespace lastfmcore
 
         private IDictionary<string, IList<CTag>> ArtistTags = new Dictionary<string, IList<CTag>>();
 
-        private object oThreadLock1 = new object();
-        private object oThreadLock2 = new object();
+        private object oErrorCountLock = new object();
+        private object oTagsLock = new object();
 
         private int iRunningThreads = 0;
         private int iTotalThreads = 0;

@@ -41,7 +41,7 @@ namespace lastfmcore {
                 // URL-encoded; keys go out as given. Example: api_key=K, method=M becomes
                 // "?api_key=K&api_sig=S&method=M&" before the trim.
                 foreach (string sKey in Parameters.Keys) {
-                    sParams += sKey + "=" + HttpUtility.UrlEncode((Parameters[sKey])) + "&";
+                    sParams += sKey + "=" + HttpUtility.UrlEncode(Parameters[sKey]) + "&";
                 }
                 // Drops the trailing "&". The list always has at least api_key, method and api_sig
                 // here, so the string is never just "?".
@@ -75,13 +75,12 @@ namespace lastfmcore {
             String sUnsignedString = "";
             // sort alphabetically...
             foreach (string sKey in Parameters.Keys) {
-                sUnsignedString += sKey + (Parameters[sKey]);
+                sUnsignedString += sKey + Parameters[sKey];
             }
             // signed call: append shared secret, then hash everything
             sUnsignedString += CTools.GetSharedSecret();
-            sUnsignedString = CTools.CalculateMD5(sUnsignedString);
             // append signature to the parameters
-            Parameters.Add("api_sig", sUnsignedString);
+            Parameters.Add("api_sig", CTools.CalculateMD5(sUnsignedString));
             // The caller's list is changed in place and returned. Signing the same list twice
             // throws, because SortedList.Add rejects the existing api_sig key.
             return Parameters;
@@ -135,8 +134,7 @@ namespace lastfmcore {
                 response = request.GetResponse();
                 streamRead = response.GetResponseStream();
                 reader = new System.IO.StreamReader(streamRead);
-                string responseString = reader.ReadToEnd();
-                sServerResponse = responseString;
+                sServerResponse = reader.ReadToEnd();
                 
                 bSuccess = true;
             }
@@ -185,12 +183,12 @@ namespace lastfmcore {
                 string sPassword = objSettings.GetOption("password");
 
                 // establish session or renew old one
-                SortedList<string, string> sParameters = GenerateBaseParameters("auth.getMobileSession", false);
-                sParameters.Add("username", sUsername);
-                sParameters.Add("authToken", CTools.CalculateMD5(sUsername + sPassword));
+                SortedList<string, string> Parameters = GenerateBaseParameters("auth.getMobileSession", false);
+                Parameters.Add("username", sUsername);
+                Parameters.Add("authToken", CTools.CalculateMD5(sUsername + sPassword));
 
                 string sResponse = "";
-                bool bRequestOk = SendRequest(sParameters, true, out sResponse);
+                bool bRequestOk = SendRequest(Parameters, true, out sResponse);
                 if (bRequestOk) {
                     if (WasRequestSuccessful(sResponse)) {
                         XmlDocument oDoc = new XmlDocument();
@@ -248,10 +246,10 @@ namespace lastfmcore {
             sErrorMessage = "";
             sRadioFriendlyName = "";
             if (!string.IsNullOrEmpty(sSession)) {
-                SortedList<string, string> sParameters = GenerateBaseParameters("radio.tune", true);
-                sParameters.Add("station", sLastfmRadioUrl);
+                SortedList<string, string> Parameters = GenerateBaseParameters("radio.tune", true);
+                Parameters.Add("station", sLastfmRadioUrl);
                 string sResponse = "";
-                bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+                bool bRequestOk = SendRequest(Parameters, false, out sResponse);
                 if (bRequestOk) {
                     // success?
                     if (WasRequestSuccessful(sResponse)) {
@@ -288,9 +286,9 @@ namespace lastfmcore {
             sErrorMessage = "";
             sXspfPlaylist = "";
             if (!string.IsNullOrEmpty(sSession)) {
-                SortedList<string, string> sParameters = GenerateBaseParameters("radio.getPlaylist", true);
+                SortedList<string, string> Parameters = GenerateBaseParameters("radio.getPlaylist", true);
                 string sResponse = "";
-                bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+                bool bRequestOk = SendRequest(Parameters, false, out sResponse);
                 if (bRequestOk) {
                     sXspfPlaylist = sResponse;
                     bRetVal = true;
@@ -310,18 +308,18 @@ namespace lastfmcore {
         /// methods, and for those an empty session throws.
         /// </summary>
         private SortedList<string, string> GenerateBaseParameters(string sMethodName, bool bDoesRequireAuthentication) {
-            SortedList<string, string> sParameters = new SortedList<string, string>();
-            sParameters.Add("method", sMethodName);
-            sParameters.Add("api_key", CTools.GetAPIKey());
+            SortedList<string, string> Parameters = new SortedList<string, string>();
+            Parameters.Add("method", sMethodName);
+            Parameters.Add("api_key", CTools.GetAPIKey());
             if (bDoesRequireAuthentication) {
                 // session key needed
                 if (!string.IsNullOrEmpty(sSession))
-                    sParameters.Add("sk", sSession);
+                    Parameters.Add("sk", sSession);
                 else
                     throw new Exception("Internal error: GenerateBaseParameters was called to create parameters " + 
                         "for a method requiring authentication, but not authentication has occured yet!");
             }
-            return sParameters;
+            return Parameters;
         }
 
         /// <summary>
@@ -333,10 +331,10 @@ namespace lastfmcore {
             bool bRetVal = false;
             sErrorMessage = "";            
             Shouts = new List<WebServices_Shout>();
-            SortedList<string, string> sParameters = GenerateBaseParameters("user.getShouts", false);
-            sParameters.Add("user", sUsername);
+            SortedList<string, string> Parameters = GenerateBaseParameters("user.getShouts", false);
+            Parameters.Add("user", sUsername);
             string sResponse = "";
-            bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+            bool bRequestOk = SendRequest(Parameters, false, out sResponse);
             if (bRequestOk) {
                 // success?
                 if (WasRequestSuccessful(sResponse)) {
@@ -374,11 +372,11 @@ namespace lastfmcore {
             sErrorMessage = "";
             bool bAuthSuccessful = Authenticate(ref sErrorMessage);
             if (bAuthSuccessful) {
-                SortedList<string, string> sParameters = GenerateBaseParameters("user.shout", true);
-                sParameters.Add("user", sUsername);
-                sParameters.Add("message", sMessage);
+                SortedList<string, string> Parameters = GenerateBaseParameters("user.shout", true);
+                Parameters.Add("user", sUsername);
+                Parameters.Add("message", sMessage);
                 string sResponse = "";
-                bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+                bool bRequestOk = SendRequest(Parameters, false, out sResponse);
                 if (bRequestOk) {
                     // success?
                     if (WasRequestSuccessful(sResponse)) {
@@ -416,9 +414,9 @@ namespace lastfmcore {
             sErrorMessage = "";
             string sResponse = "";
             Events = new List<WebServices_Event>();
-            SortedList<string, string> sParameters = GenerateBaseParameters("user.getEvents", false);
-            sParameters.Add("user", sUser);
-            bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+            SortedList<string, string> Parameters = GenerateBaseParameters("user.getEvents", false);
+            Parameters.Add("user", sUser);
+            bool bRequestOk = SendRequest(Parameters, false, out sResponse);
             if (bRequestOk) {
                 if (WasRequestSuccessful(sResponse)) {
                     XmlDocument oDoc = new XmlDocument();
@@ -489,9 +487,9 @@ namespace lastfmcore {
             sErrorMessage = "";
             string sResponse = "";
             Event = new WebServices_Event();
-            SortedList<string, string> sParameters = GenerateBaseParameters("event.getInfo", false);
-            sParameters.Add("event", iEventID.ToString());
-            bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+            SortedList<string, string> Parameters = GenerateBaseParameters("event.getInfo", false);
+            Parameters.Add("event", iEventID.ToString());
+            bool bRequestOk = SendRequest(Parameters, false, out sResponse);
             if (bRequestOk) {
                 if (WasRequestSuccessful(sResponse)) {
                     XmlDocument oDoc = new XmlDocument();
@@ -548,10 +546,10 @@ namespace lastfmcore {
             string sResponse = "";
             bool bAuthSuccessful = Authenticate(ref sErrorMessage);
             if (bAuthSuccessful) {
-                SortedList<string, string> sParameters = GenerateBaseParameters("event.attend", true);
-                sParameters.Add("event", iEventId.ToString());
-                sParameters.Add("status", iNewStatus.ToString());
-                bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+                SortedList<string, string> Parameters = GenerateBaseParameters("event.attend", true);
+                Parameters.Add("event", iEventId.ToString());
+                Parameters.Add("status", iNewStatus.ToString());
+                bool bRequestOk = SendRequest(Parameters, false, out sResponse);
                 if (bRequestOk) {
                     if (WasRequestSuccessful(sResponse)) {
                         bRetVal = true;
@@ -579,10 +577,10 @@ namespace lastfmcore {
             bool bRetVal = false;
             Playlists = new SortedList<string, long>();
             sErrorMessage = "";
-            SortedList<string, string> sParameters = GenerateBaseParameters("user.getPlaylists", false);
+            SortedList<string, string> Parameters = GenerateBaseParameters("user.getPlaylists", false);
             string sResponse = "";
-            sParameters.Add("user", sUser);
-            bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+            Parameters.Add("user", sUser);
+            bool bRequestOk = SendRequest(Parameters, false, out sResponse);
             if (bRequestOk) {
                 if (WasRequestSuccessful(sResponse)) {
                     try {
@@ -616,9 +614,9 @@ namespace lastfmcore {
             sErrorMessage = "";
             Events = new List<WebServices_Event>();
             string sResponse = "";
-            SortedList<string, string> sParameters = GenerateBaseParameters("artist.getEvents", false);
-            sParameters.Add("artist", sArtist);
-            bool bRequestOk = SendRequest(sParameters, false, out sResponse);
+            SortedList<string, string> Parameters = GenerateBaseParameters("artist.getEvents", false);
+            Parameters.Add("artist", sArtist);
+            bool bRequestOk = SendRequest(Parameters, false, out sResponse);
             if (bRequestOk) {
                 if (WasRequestSuccessful(sResponse)) {
                     XmlDocument oDoc = new XmlDocument();

@@ -392,25 +392,25 @@ namespace lastfmcore
 
                         // artists
                         xwWriter.WriteStartElement("Artists");
-                        foreach (ESCore.CChartsEntry string3 in lTopArtists)
+                        foreach (ESCore.CChartsEntry csEntry in lTopArtists)
                         {
                             xwWriter.WriteStartElement("artist");
-                            xwWriter.WriteElementString("name", string3.sArtist);
-                            xwWriter.WriteElementString("playcount", string3.iPlayCount.ToString());
-                            xwWriter.WriteElementString("rank", string3.iRank.ToString());
+                            xwWriter.WriteElementString("name", csEntry.sArtist);
+                            xwWriter.WriteElementString("playcount", csEntry.iPlayCount.ToString());
+                            xwWriter.WriteElementString("rank", csEntry.iRank.ToString());
                             xwWriter.WriteEndElement();
                         }
                         xwWriter.WriteEndElement();
 
                         // tracks
                         xwWriter.WriteStartElement("Tracks");
-                        foreach (ESCore.CChartsEntry string3 in lTopTracks)
+                        foreach (ESCore.CChartsEntry csEntry in lTopTracks)
                         {
                             xwWriter.WriteStartElement("track");
-                            xwWriter.WriteElementString("artist", string3.sArtist);
-                            xwWriter.WriteElementString("title", string3.sTrack);
-                            xwWriter.WriteElementString("playcount", string3.iPlayCount.ToString());
-                            xwWriter.WriteElementString("rank", string3.iRank.ToString());
+                            xwWriter.WriteElementString("artist", csEntry.sArtist);
+                            xwWriter.WriteElementString("title", csEntry.sTrack);
+                            xwWriter.WriteElementString("playcount", csEntry.iPlayCount.ToString());
+                            xwWriter.WriteElementString("rank", csEntry.iRank.ToString());
                             xwWriter.WriteEndElement();
                         }
                         xwWriter.WriteEndElement();
@@ -857,9 +857,9 @@ namespace lastfmcore
 
         }
 
-        private string GetMonthName(int p)
+        private string GetMonthName(int iMonth)
         {
-            switch (p)
+            switch (iMonth)
             {
                 case 1: return "Jan";
                 case 2: return "Feb";
@@ -1173,7 +1173,7 @@ namespace lastfmcore
             sXMLFile = sXMLFile.Replace(CTools.GetAssemblyDir(), "");
             sXMLFile = sXMLFile.Replace(@"\", "/");
 
-            sXMLFile = sXMLFile.Substring(sXMLFile.IndexOf("/cache/") + string.Copy("/cache/").Length);
+            sXMLFile = sXMLFile.Substring(sXMLFile.IndexOf("/cache/") + "/cache/".Length);
             sXMLFile = sXMLFile.Substring(sXMLFile.IndexOf("/") + 1);
             string sResult = sXMLFile.Replace(".xml", "");
 

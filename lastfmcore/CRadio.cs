@@ -306,8 +306,6 @@ namespace lastfmcore
 
         private void WriteTrackDataToRegistry(CRadioTrackData CurrentTrack, bool bUpdateElapsedOnly)
         {
-            CTrackData dummy = new CTrackData();
-            
             Microsoft.Win32.RegistryKey rkPocketScrobbler = null;
 
             try

@@ -140,7 +140,7 @@ namespace lastfmcore
             WebResponse oResponse = null;
             
             //Filestuff
-            FileStream sFile = null;
+            FileStream oLocalFile = null;
 
             //Vars for setting bufferconstraints
             iLowerBufferPosition = iLowerBufferLimit = 0;
@@ -149,7 +149,7 @@ namespace lastfmcore
 
             WebRequest NewRequest;
             Byte[] NewRadioData;
-            Stream NewRadioFile;
+            Stream oResponseStream;
             int iByteSize, iDownloadedBytes, iCurrentProgress, iProgress, iDownloadRateKBPerSecond;
             DateTime oStartTime;
             TimeSpan oPassedTime;
@@ -167,7 +167,7 @@ namespace lastfmcore
                             File.Delete(RadioTrack.sLocalFilename);
                         // CreateNew throws if the file still exists, so the delete above must come
                         // first.
-                        sFile = new FileStream(RadioTrack.sLocalFilename, FileMode.CreateNew);
+                        oLocalFile = new FileStream(RadioTrack.sLocalFilename, FileMode.CreateNew);
                         iLowerBufferPosition = 0;                        
                         iMaxFileSize = 500;
                     }
@@ -180,7 +180,7 @@ namespace lastfmcore
                     if (oResponse.ContentLength > 0)
                     {
                         NewRadioData = new Byte[32768];
-                        NewRadioFile = oResponse.GetResponseStream();
+                        oResponseStream = oResponse.GetResponseStream();
 
                         iByteSize = 0;
                         iDownloadedBytes = 0;
@@ -192,13 +192,13 @@ namespace lastfmcore
                         oPassedTime = TimeSpan.Zero;
 
                         //Start downloading, the tricky part
-                        while ((iByteSize = NewRadioFile.Read(NewRadioData, 0, NewRadioData.Length)) > 0 &&
+                        while ((iByteSize = oResponseStream.Read(NewRadioData, 0, NewRadioData.Length)) > 0 &&
                                 !bCancel)
                         {
                             //Write the received bytes to the stream
                             lock (oFileWriteOperation)
                             {
-                                sFile.Write(NewRadioData, 0, iByteSize);
+                                oLocalFile.Write(NewRadioData, 0, iByteSize);
                             }
                             iDownloadedBytes = iDownloadedBytes + iByteSize;
                             // Integer percentage of the announced length. For example, 1,048,576
@@ -220,7 +220,7 @@ namespace lastfmcore
                                     // The size argument carries the kilobytes downloaded so far,
                                     // not the total announced length.
                                     OnBuffering(this, new BufferingEventArgs(iProgress,
-                                        (int)(iDownloadedBytes / 1024), iDownloadRateKBPerSecond, RadioTrack));
+                                        iDownloadedBytes / 1024, iDownloadRateKBPerSecond, RadioTrack));
                                 }
                                 iCurrentProgress = iProgress;
                             }
@@ -229,11 +229,11 @@ namespace lastfmcore
                             // overlaps a write.
                             if (bLowerBufferBoundChanged)
                             {
-                                ClearFile(ref sFile);
+                                ClearFile(ref oLocalFile);
                             }
                             #endregion
                         }
-                        sFile.Flush();
+                        oLocalFile.Flush();
                         // A cancelled download gets neither the final 100% event nor the finish
                         // event.
                         if (OnBuffering != null && iCurrentProgress < 100)
@@ -241,7 +241,7 @@ namespace lastfmcore
                             //If the thread got canceled, the event won't fire
                             if (!bCancel)
                             {
-                                OnBuffering(this, new BufferingEventArgs(100, (int)(iDownloadedBytes / 1024), iDownloadRateKBPerSecond, RadioTrack));
+                                OnBuffering(this, new BufferingEventArgs(100, iDownloadedBytes / 1024, iDownloadRateKBPerSecond, RadioTrack));
                             }
                         }
                         //Inform the Client about the download finish
@@ -278,8 +278,8 @@ namespace lastfmcore
                 if (oResponse != null)
                     oResponse.Close();
 
-                if (sFile != null)
-                    sFile.Close();
+                if (oLocalFile != null)
+                    oLocalFile.Close();
             }
         }
 

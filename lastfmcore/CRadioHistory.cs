@@ -108,21 +108,21 @@ namespace lastfmcore {
                 while (History.Count > iMaxEntries) {
                     History.RemoveAt(0);
                 }
-                XmlTextWriter oSettings = new XmlTextWriter(sFilename, null);
-                oSettings.Formatting = Formatting.Indented;
-                oSettings.WriteStartDocument(false);
-                oSettings.WriteStartElement("History");
+                XmlTextWriter oWriter = new XmlTextWriter(sFilename, null);
+                oWriter.Formatting = Formatting.Indented;
+                oWriter.WriteStartDocument(false);
+                oWriter.WriteStartElement("History");
                 foreach (CRadioHistoryEntry Entry in History) {
-                    oSettings.WriteStartElement("Entry");
-                    oSettings.WriteElementString("p1", Entry.sParam1);
-                    oSettings.WriteElementString("p2", Entry.sParam2);
-                    oSettings.WriteElementString("RadioType",
+                    oWriter.WriteStartElement("Entry");
+                    oWriter.WriteElementString("p1", Entry.sParam1);
+                    oWriter.WriteElementString("p2", Entry.sParam2);
+                    oWriter.WriteElementString("RadioType",
                                                  Convert.ToInt32(Entry.RadioType).ToString());
-                    oSettings.WriteEndElement();
+                    oWriter.WriteEndElement();
                 }
-                oSettings.WriteEndElement();
-                oSettings.Flush();
-                oSettings.Close();
+                oWriter.WriteEndElement();
+                oWriter.Flush();
+                oWriter.Close();
             }
         }
     }

@@ -439,11 +439,9 @@ namespace lastfmcore
         
         private string GenerateUniqueFilename(string sURL)
         {
-            string s = sURL.Substring(sURL.LastIndexOf("/") + 1);
             // A GUID name with a .tmp extension in the temp folder avoids clashes and matches the
             // "*.tmp" pattern that CleanUp(null) deletes.
-            s = GetTempPath() + "\\" + Guid.NewGuid().ToString() + ".tmp";
-            return s;
+            return GetTempPath() + "\\" + Guid.NewGuid().ToString() + ".tmp";
         }
 
         /// <summary>
@@ -456,7 +454,7 @@ namespace lastfmcore
 
         public string RetrievePlaylist(RadioTypes RadioType, string sRadioParam1, string sRadioParam2)
         {
-            string sTmp;
+            string sError;
             bool success;
             string sResult;
 
@@ -475,17 +473,17 @@ namespace lastfmcore
 
           
             // 3. Get initial playlist
-            sTmp = "";
+            sError = "";
             sResult = "";
 
-            // sTmp receives the service's error text on failure; sResult holds the XSPF document
+            // sError receives the service's error text on failure; sResult holds the XSPF document
             // on success.
-            success = CTools.LastfmAPI.RadioGetPlaylist(out sTmp, out sResult);
+            success = CTools.LastfmAPI.RadioGetPlaylist(out sError, out sResult);
             
             
             if (!success)
             {
-                throw (new Exception("Failed to retrieve new playlist: " + sTmp));
+                throw (new Exception("Failed to retrieve new playlist: " + sError));
             }
             else
             {
@@ -505,7 +503,7 @@ namespace lastfmcore
 
         private void AdjustStation(RadioTypes RadioType, string sRadioParam1, string sRadioParam2)
         {
-            string sTmp;
+            string sError;
             bool success;
             string sStationURI = "";
 
@@ -547,16 +545,16 @@ namespace lastfmcore
             if(sRadioParam2 != null && sRadioParam2 != "")
                 sStationURI = sStationURI.Replace("$SecondParam", sRadioParam2);
 
-            sTmp = "";
+            sError = "";
             sFriendlyName = "";
 
             // Also stores the station's display name into sFriendlyName.
-            success = CTools.LastfmAPI.RadioTune(sStationURI, out sTmp, out this.sFriendlyName);
+            success = CTools.LastfmAPI.RadioTune(sStationURI, out sError, out this.sFriendlyName);
             
 
             if (!success)
             {
-                throw (new Exception("Failed to tune radio: " + sTmp));
+                throw (new Exception("Failed to tune radio: " + sError));
             }
             
         }
@@ -571,13 +569,13 @@ namespace lastfmcore
         /// </summary>
         private void Handshake()
         {
-           string sTmp = ""; 
-           // On failure sTmp carries the message that is thrown.
-           bool success = CTools.LastfmAPI.Authenticate(ref sTmp);
+           string sError = ""; 
+           // On failure sError carries the message that is thrown.
+           bool success = CTools.LastfmAPI.Authenticate(ref sError);
 
            if (!success)
            {
-               throw (new Exception(sTmp));
+               throw (new Exception(sError));
            }
         }
             
@@ -714,17 +712,17 @@ namespace lastfmcore
         {
             // The index may sit one past the end before a new playlist arrives, so it steps back
             // one: with 5 tracks and index 5, track 4 is returned. An empty list yields null.
-            int len = this.iCurrentTrack;
+            int iIndex = this.iCurrentTrack;
 
-            if (len > RadioTracks.Count - 1)
+            if (iIndex > RadioTracks.Count - 1)
             {
-                len--;
+                iIndex--;
             }
 
             CRadioTrackData returnValue = null;
-            if (len > -1 && RadioTracks.Count > len)
+            if (iIndex > -1 && RadioTracks.Count > iIndex)
             {
-                returnValue = RadioTracks[len];
+                returnValue = RadioTracks[iIndex];
             }
             return returnValue;
 

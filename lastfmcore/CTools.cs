@@ -130,7 +130,7 @@ namespace lastfmcore
 			ulong freeMB = 0;
 			if (CWin32.GetDiskFreeSpaceEx(sPath, ref freeBytesAvailable, ref totalNumberOfBytes, ref totalNumberOfFreeBytes) > 0)
 			{
-				freeMB = (ulong)(freeBytesAvailable / 1048576);
+				freeMB = freeBytesAvailable / 1048576;
 			}
 			return freeMB;
 		}

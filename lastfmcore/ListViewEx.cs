@@ -14,21 +14,21 @@ namespace lastfmcore
 	/// </summary>
 	public class ListViewEx : OwnerDrawnList
 	{
-		CustomDrawEvent c;
+		CustomDrawEvent m_CustomDraw;
 		public event CustomDrawEvent OnCustomDraw
 		{
 			add
 			{
 				lock (this)
 				{
-					c += value;
+					m_CustomDraw += value;
 				}
 			}
 			remove
 			{
 				lock (this)
 				{
-					c -= value;
+					m_CustomDraw -= value;
 				}
 			}
 		}
@@ -228,7 +228,7 @@ namespace lastfmcore
 
 			// Line height is the measured height plus 10%. For example, 14 px gives 15, and two
 			// lines give 15*2+4 = 34.
-			m_iFontHeight = (int)((float)g.MeasureString("A", f).Height * 1.1);
+			m_iFontHeight = (int)(g.MeasureString("A", f).Height * 1.1);
 			this.ItemHeight = m_iFontHeight * m_iLinesPerItem + 4 + m_iAddToHeight;
 
 			g.Dispose();
@@ -371,10 +371,9 @@ namespace lastfmcore
 						}
 						if (lvItem.ImageIndex > -1)
 						{
-							ImageAttributes w = new ImageAttributes();
+							ImageAttributes Attributes = new ImageAttributes();
 							// Pixels of TransparentColor are left undrawn.
-							w.SetColorKey(this.TransparentColor, this.TransparentColor);
-							int y = iY_pos;
+							Attributes.SetColorKey(this.TransparentColor, this.TransparentColor);
 							int iWidth = this.m_IconSize.Width;
 							int iHeight = this.m_IconSize.Height;
 							if (CTools.IsVGA())
@@ -389,19 +388,19 @@ namespace lastfmcore
 							}
 							gOffScreen.DrawImage(this.Images[lvItem.ImageIndex],
 								new Rectangle(iX,
-								y + m_iImageMargin, iWidth, iHeight),
+								iY_pos + m_iImageMargin, iWidth, iHeight),
 								0, 0, this.Images[lvItem.ImageIndex].Width,
 								this.Images[lvItem.ImageIndex].Height,
 								GraphicsUnit.Pixel,
-								w);
-							w.Dispose();
+								Attributes);
+							Attributes.Dispose();
 							
 
 							// The hook runs only for rows with an image, and it gets a one-based
 							// row number.
-							if (c != null)
+							if (m_CustomDraw != null)
 							{
-								c(this, lvItem, gOffScreen, iY_pos, i + 1);
+								m_CustomDraw(this, lvItem, gOffScreen, iY_pos, i + 1);
 							}
 
 						}
@@ -424,7 +423,7 @@ namespace lastfmcore
 		private int WidthOfString(string s)
 		{
 			// Widths are padded by 10% like the line height, so 50 px becomes 55.
-			int iRetWidth = (int)((float)gOffScreen.MeasureString(s, this.SmallFont).Width * 1.1);
+			int iRetWidth = (int)(gOffScreen.MeasureString(s, this.SmallFont).Width * 1.1);
 			return iRetWidth;
 		}
 

@@ -31,7 +31,6 @@ namespace lastfmcore
         /// </summary>
         public void UpdateFromServer()
         {
-            CTagCache Cash = new CTagCache();
             lastfmcore.CSettings Settings = new CSettings();
             CWebServices Connection = new CWebServices();
 
@@ -53,15 +52,13 @@ namespace lastfmcore
                 xml.Load(sFilename);
 
                 XmlNodeList xNodes = xml.GetElementsByTagName("Entry");
-                string tmpArtist = "";
                 foreach (XmlNode xItem in xNodes)
                 {
                     // An entry that cannot be read is skipped, so the history keeps every readable
                     // entry.
                     try
                     {
-                        tmpArtist = xItem.InnerText;
-                        TagHistory.Add(tmpArtist);
+                        TagHistory.Add(xItem.InnerText);
                     }
                     catch { }
                 }
@@ -175,15 +172,15 @@ namespace lastfmcore
         /// True only when both lists have the same length and equal strings at every index; two
         /// empty lists compare equal.
         /// </summary>
-        private bool CompareTags(IList<string> iList, IList<string> iList_2)
+        private bool CompareTags(IList<string> Tags, IList<string> OtherTags)
         {
             bool bResult = true;
 
-            if (iList.Count == iList_2.Count)
+            if (Tags.Count == OtherTags.Count)
             {
-                for (int Index = 0; Index < iList.Count; Index++)
+                for (int Index = 0; Index < Tags.Count; Index++)
                 {
-                    if (iList[Index] != iList_2[Index])
+                    if (Tags[Index] != OtherTags[Index])
                     {
                         bResult = false;
                         break;
@@ -355,39 +352,35 @@ namespace lastfmcore
         {
             string sPostData = GenerateTagMethod("tagTrack", TagEntry);
 
-            string sResult = Send(sPostData);
-            return sResult;
+            return Send(sPostData);
         }
 
         private string SubmitArtistTag(CTagEntry TagEntry)
         {
             string sPostData = GenerateTagMethod("tagArtist", TagEntry);
 
-            string sResult = Send(sPostData);
-            return sResult;
+            return Send(sPostData);
         }
 
         private string SubmitBanTag(CTagEntry TagEntry)
         {
             string sPostData = GenerateLoveBanMethod("banTrack", TagEntry);
 
-            string sResult = Send(sPostData);
-            return sResult;
+            return Send(sPostData);
         }
 
         private string SubmitLoveTag(CTagEntry TagEntry)
         {
             string sPostData = GenerateLoveBanMethod("loveTrack", TagEntry);
 
-            string sResult = Send(sPostData);
-            return sResult;        
+            return Send(sPostData);
         }
 
-        private void Log(string p, EEventType Type)
+        private void Log(string sMessage, EEventType Type)
         {
             if (OnProgress != null)
             {
-                OnProgress(this, new LogEventArgs(p, Type));
+                OnProgress(this, new LogEventArgs(sMessage, Type));
             }
         }
 

@@ -53,15 +53,15 @@ namespace lastfmcore
       }
     }
 
-    private MediaPlayerProgress mp;
+    private MediaPlayerProgress m_MediaPlayerProgress;
     public event MediaPlayerProgress OnPlaying {
       [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
       add {
-        mp += value;
+        m_MediaPlayerProgress += value;
       }
       [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
       remove {
-        mp -= value;
+        m_MediaPlayerProgress -= value;
       }
     }
 
@@ -166,8 +166,8 @@ namespace lastfmcore
         if (sender == null)
           throw new Exception("One plugin does not set the sender argument in OnPlaying().");
 
-        if (mp != null)
-          mp(this, e);
+        if (m_MediaPlayerProgress != null)
+          m_MediaPlayerProgress(this, e);
       }
     }
 
@@ -181,12 +181,12 @@ namespace lastfmcore
       }
     }
 
-    public void FindPlugins(String Path)
+    public void FindPlugins(String sPath)
     {
       // The list is rebuilt from scratch on every call.
       this.AvailablePlugins.Clear();
 
-      foreach (String sFile in Directory.GetFiles(Path)) {
+      foreach (String sFile in Directory.GetFiles(sPath)) {
         FileInfo file = new System.IO.FileInfo(sFile);
 
         // Extension comparison is exact and case-sensitive, so only lowercase ".dll" files are
@@ -277,8 +277,8 @@ namespace lastfmcore
     void RadioPlugin_OnPlaying(object sender, EventArgs e)
     {
       // Radio events are not gated and pass the plugin through as sender.
-      if (mp != null)
-        mp(sender, e);
+      if (m_MediaPlayerProgress != null)
+        m_MediaPlayerProgress(sender, e);
     }
 
     void RadioPlugin_OnNewTrack(object sender, EventArgs e)
@@ -309,10 +309,10 @@ namespace lastfmcore
       return sPlugin;
     }
 
-    public void SetActivePlugin(String Plugin)
+    public void SetActivePlugin(String sPlugin)
     {
       CSettings cSettings = new CSettings();
-      cSettings.SetOption("MediaPlayerInterface", Plugin);
+      cSettings.SetOption("MediaPlayerInterface", sPlugin);
       cSettings = null;
     }
 
