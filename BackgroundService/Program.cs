@@ -44,20 +44,20 @@ namespace BackgroundService
                 // stacktrace.txt is written into the install folder.
                 string sFilename = CTools.GetAssemblyDir();
                 sFilename += "\\stacktrace.txt";
-                System.IO.StreamWriter File = null;
+                System.IO.StreamWriter sw = null;
                 // Existing log files are appended to, so stack traces from earlier crashes are
                 // kept.
                 if (System.IO.File.Exists(sFilename))
                 {
-                    File = System.IO.File.AppendText(sFilename);
+                    sw = System.IO.File.AppendText(sFilename);
                 }
                 else
                 {
-                    File = System.IO.File.CreateText(sFilename);
+                    sw = System.IO.File.CreateText(sFilename);
                 }
-                File.WriteLine(System.DateTime.Now.ToShortTimeString() + " - Service: " + ex.Message + "\r\n" + ex.StackTrace + "\r\n\r\n");
-                File.Flush();
-                File.Close();
+                sw.WriteLine(System.DateTime.Now.ToShortTimeString() + " - Service: " + ex.Message + "\r\n" + ex.StackTrace + "\r\n\r\n");
+                sw.Flush();
+                sw.Close();
             }
         }
         private static void ShowBalloon()

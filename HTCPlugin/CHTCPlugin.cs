@@ -132,16 +132,16 @@ namespace HTCPlugin
         /// </summary>
         private void RegisterPersistentNotification()
         {
-            CSettings set = new CSettings();
+            CSettings oSettings = new CSettings();
             // Note that plugin_registerpersistent won't be called unless this has been 
             // enabled, on first run or after PS restarted so CTools can enable the handler.
-            string bLaunchOnNewTrack = set.GetOption("UsePersistentNotifications", "True");
+            string sUsePersistentNotifications = oSettings.GetOption("UsePersistentNotifications", "True");
 
             string sKey = GetAudioManagerKey();
             if (sKey != "")
             {
                 RegistryState CurTitle = new RegistryState(sKey, "title");
-                if (bLaunchOnNewTrack == "True")
+                if (sUsePersistentNotifications == "True")
                 {
                     // The launcher starts the application whenever the "title" value changes. The
                     // third argument is passed as the command line.

@@ -150,17 +150,17 @@ namespace last.fm_Mobile
 						if (File.Exists(RadioTrack.sLocalFilename)) File.Delete(RadioTrack.sLocalFilename);
 						oWrite=new FileStream(RadioTrack.sLocalFilename,FileMode.CreateNew);
 
-						int tRead = s.Read(data, 0, data.Length);
+						int iRead = s.Read(data, 0, data.Length);
 						int iTotalRead=0;
 						int iPercent=0;
 						int iLastPercent=0;
 						int iKBPerSecond=0;
 						DateTime dStart=DateTime.Now	;
 						TimeSpan tsDif=TimeSpan.Zero;
-						while (tRead > 0 && !this.bCancel) 
+						while (iRead > 0 && !this.bCancel) 
 						{
-							oWrite.Write(data, 0, tRead);
-							iTotalRead+=tRead;
+							oWrite.Write(data, 0, iRead);
+							iTotalRead+=iRead;
 
 							iPercent=(iTotalRead*100) / (int)Response.ContentLength;
 
@@ -173,7 +173,7 @@ namespace last.fm_Mobile
 							}
 
 							System.Threading.Thread.Sleep(20);
-							tRead = s.Read(data, 0, data.Length);
+							iRead = s.Read(data, 0, data.Length);
 						}
 						oWrite.Flush();
 
@@ -322,7 +322,7 @@ namespace last.fm_Mobile
 			// Returns disk space info in the global variables
 			if (GetDiskFreeSpaceEx(path, ref freeBytesAvailable, ref totalNumberOfBytes, ref totalNumberOfFreeBytes) > 0 )
 			{
-				freeMB=(ulong)(freeBytesAvailable/1048576) ;
+				freeMB=freeBytesAvailable/1048576 ;
 			}     
 			return freeMB;
 		}
@@ -486,7 +486,7 @@ namespace last.fm_Mobile
 		{
 			e.TrackData.bDownloadCompleted=true;
 			if (this.OnFinish != null) this.OnFinish(sender, e);
-			this.RaiseProgressEvent("Track by " + ((CRadioTrackData)e.TrackData).ArtistName + " buffered."  , EventTypes.Info);
+			this.RaiseProgressEvent("Track by " + e.TrackData.ArtistName + " buffered."  , EventTypes.Info);
 			bIsDownloading=false;
 			
 			// If main controller is not running anymore, just delete the downloaded file

@@ -98,9 +98,9 @@ namespace last.fm_Mobile
         private void UpdatePastTags()
         {
             lvwTagHistory.Items.Clear();
-            IList<string> myList = History.GetHistory();
+            IList<string> PastTags = History.GetHistory();
             ListViewItem newTag = null;
-            foreach (string sTag in myList)
+            foreach (string sTag in PastTags)
             {
                 newTag = new ListViewItem(sTag);
                 // Every history item uses the first image in imgTagHistory.

@@ -925,9 +925,9 @@ namespace last.fm_Mobile__Smartphone_
 						lblPlayStatus.Text = "Can't scrobble: Track too short.";
 						break;
 					default:
-						// Any value other than the two handled throws, including Valid.
+						// Any value other than the two handled throws, including VALID.
 						// UpdateNowPlaying swallows it, and UpdateNewTrack calls this only for
-						// tracks that are not Valid.
+						// tracks that are not VALID.
 						throw new Exception("Internal error: TrackDataValidity flag corrupted.");
 				}
 
@@ -965,13 +965,13 @@ namespace last.fm_Mobile__Smartphone_
 			LastActivity = DateTime.Now;
 		}
 
-		private String TruncateString(String p)
+		private String TruncateString(String sText)
 		{
 			// Keeps 28 characters and appends "...". A 40-character name comes back as 31
 			// characters. A null argument throws.
-			if (p.Length > 28)
-				p = p.Substring(0, 28) + "...";
-			return p;
+			if (sText.Length > 28)
+				sText = sText.Substring(0, 28) + "...";
+			return sText;
 		}
 
 		private void ShowNoRadioMsg()
@@ -1096,8 +1096,8 @@ namespace last.fm_Mobile__Smartphone_
 				return;
 			}
 
-			bool befehl = sLastLogLine != "";
-			IList<string> NewEvents = CLogFile.Get(-1, befehl, sLastLogLine);
+			bool bAfterLine = sLastLogLine != "";
+			IList<string> NewEvents = CLogFile.Get(-1, bAfterLine, sLastLogLine);
 
 			foreach (String sLine in NewEvents)
 			{
@@ -1112,11 +1112,11 @@ namespace last.fm_Mobile__Smartphone_
 					lvi.ImageIndex = ExtractEventImage(ref sText);
 					// Lines tagged [DEBUG] or [VERBOSE] are left off the list. Because they are
 					// never added, they are looked at again on every refresh.
-					bool bShow = (sText.IndexOf("[DEBUG]") > -1) || (sText.IndexOf("[VERBOSE]") > -1);
+					bool bHide = (sText.IndexOf("[DEBUG]") > -1) || (sText.IndexOf("[VERBOSE]") > -1);
 					// Drops everything up to the last "] ". A line without "] " gives -1 + 1 = 0
 					// and is kept whole.
 					sText = sText.Substring(sText.LastIndexOf("] ") + 1).Trim();
-					if (bShow == false)
+					if (!bHide)
 					{
 						if (sText.Length < 27)
 						{
@@ -1171,18 +1171,18 @@ namespace last.fm_Mobile__Smartphone_
 			return ret;
 		}
 
-		private bool IsLineOnEventView(String s)
+		private bool IsLineOnEventView(String sLine)
 		{
-			bool bVerbose = false;
+			bool bFound = false;
 			foreach (ListViewItem lvi in lvwEvents.Items)
 			{
-				if ((String)lvi.Tag == s)
+				if ((String)lvi.Tag == sLine)
 				{
-					bVerbose = true;
+					bFound = true;
 					break;
 				}
 			}
-			return bVerbose;
+			return bFound;
 		}
 
 		enum ETabPages
@@ -1270,10 +1270,10 @@ namespace last.fm_Mobile__Smartphone_
 					txtUsername.Focus();
 					break;
 				case Views.viewSettings:
-					CSettings s2 = new CSettings();
+					CSettings Settings = new CSettings();
 					// The defaults here must match the strings menuItem7_Click writes. An unknown
 					// ScrobbleMode leaves the previous selection in place.
-					String sMode = s2.GetOption("ScrobbleMode", "ondemand");
+					String sMode = Settings.GetOption("ScrobbleMode", "ondemand");
 					switch (sMode)
 					{
 						case "ondemand":
@@ -1286,10 +1286,10 @@ namespace last.fm_Mobile__Smartphone_
 							cbxScrobbleMode.SelectedIndex = 2;
 							break;
 					}
-					ckbVerbose.Checked = s2.GetOption("VerboseOutput", "False") == "True";
-					chkUsePersistentNotifications.Checked = s2.GetOption("UsePersistentNotifications", "True") == "True";
-					chkScrobbleOneRequest.Checked = s2.GetOption("ScrobbleOneRequest", "False") == "True";
-					s2 = null;
+					ckbVerbose.Checked = Settings.GetOption("VerboseOutput", "False") == "True";
+					chkUsePersistentNotifications.Checked = Settings.GetOption("UsePersistentNotifications", "True") == "True";
+					chkScrobbleOneRequest.Checked = Settings.GetOption("ScrobbleOneRequest", "False") == "True";
+					Settings = null;
 					mnSaveChanges.Enabled = true;
 					pnlAdvancedSettings.Visible = true;
 					cbxScrobbleMode.Focus();
@@ -1503,8 +1503,8 @@ namespace last.fm_Mobile__Smartphone_
 				}
 				else
 				{
-					String image = wsc.GetArtistPicture(Radio.CurrentTrack.ArtistName);
-					picAlbumCover.Image = wsc.GetImage(image);
+					String sImageUrl = wsc.GetArtistPicture(Radio.CurrentTrack.ArtistName);
+					picAlbumCover.Image = wsc.GetImage(sImageUrl);
 				}
 			}
 			catch { }
@@ -1616,7 +1616,7 @@ namespace last.fm_Mobile__Smartphone_
 		}
 		private void cbxRadioStationType_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			// The second parameter applies only to UsertagShare. It is hidden and cleared on every
+			// The second parameter applies only to rtUsertag. It is hidden and cleared on every
 			// change.
 			lblRadioParam2.Visible = txtRadioParam2.Visible = false;
 			txtRadioParam2.Text = "";
@@ -1760,7 +1760,7 @@ namespace last.fm_Mobile__Smartphone_
 		private void chkMaskPwd_CheckStateChanged(object sender, EventArgs e)
 		{
 			// A PasswordChar of '\0' shows the password as plain text.
-			txtPassword.PasswordChar = chkMaskPwd.Checked ? Convert.ToChar("*") : Convert.ToChar("\0");
+			txtPassword.PasswordChar = chkMaskPwd.Checked ? '*' : '\0';
 		}
 
 	}
